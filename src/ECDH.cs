@@ -1,0 +1,9 @@
+namespace IxveVel
+{
+    public class ECDH
+    {
+        public ECDH()
+        {
+        }
+    }
+}
