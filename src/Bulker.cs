@@ -37,7 +37,7 @@ public class Bulker
                 this.messages = sbMessages;
             }
 
-            this.SqlCommands = new SqlCommands(Log, IsHTML, this.messages, activateKV: true);
+            this.SqlCommands = new SqlCommands(Log, IsHTML, this.messages);
         }
         // Reassigned after construction so messages always refers to the same buffer SqlCommands
         // writes to.
@@ -186,7 +186,7 @@ public class Bulker
                     ELLATECQuerySchema schema = new ELLATECQuerySchema(bp.Destinations[indx], spLog);
                     // When destinations are truncated the schema connection is closed after
                     // loading, otherwise it stays open for the copy.
-                    bool keepOpen = ((bp.BCOptions & Bulker.bBulkOptions.truncatedest) != Bulker.bBulkOptions.truncatedest);
+                    bool keepOpen = ((bp.Options & Bulker.bBulkOptions.truncatedest) != Bulker.bBulkOptions.truncatedest);
                     if (schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, keepOpen))
                     {
                         // Table sources have no query yet; it is built from the destination schema
@@ -211,7 +211,7 @@ public class Bulker
 
                             if (rs != null)
                             {
-                                this.SqlCommands.BulkTo(ellatecCO.Connection, rs, bp.Destinations[indx], schema.bcm, ref error, alternateFill: true, bp,  truncateInterval:-1);
+                                this.SqlCommands.BulkTo(ellatecCO.Connection, rs, bp.Destinations[indx], schema.bcm, ref error, keepOpen: true, bp, timeout: -1);
                                 rs.Close();
                             }
                         }
@@ -288,7 +288,7 @@ public class Bulker
                     ELLATECConnection ellatecCO = bp.DestinationConnections[indx];
 
                     ELLATECQuerySchema schema = new ELLATECQuerySchema(bp.Destinations[indx], spLog);
-                    bool keepOpen = ((bp.BCOptions & Bulker.bBulkOptions.truncatedest) != Bulker.bBulkOptions.truncatedest);
+                    bool keepOpen = ((bp.Options & Bulker.bBulkOptions.truncatedest) != Bulker.bBulkOptions.truncatedest);
                     // The result of LoadSchema is ignored here, unlike in ExecuteStream; the
                     // schema check below decides instead.
                     schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, keepOpen);
@@ -436,7 +436,7 @@ public class Bulker
                         errString = string.Empty;
                         this.spLog?.SeverityReset();
                         block = "BCP";
-                        this.SqlCommands.BulkTo(ellatecCO.Connection, sqlDt, bp.Destinations[indx], columnMappings, ref error, batchError: true, truncateInterval: -1, resetLog: true);
+                        this.SqlCommands.BulkTo(ellatecCO.Connection, sqlDt, bp.Destinations[indx], columnMappings, ref error, keepOpen: true, timeout: -1);
                     }
                 }
             }
@@ -536,7 +536,7 @@ public class Bulker
                     {
                         errString = string.Empty;
                         this.spLog?.SeverityReset();
-                        this.SqlCommands.BulkTo(conDest, sqlDt, destinationObject, columnMappings, ref error, batchError: true, truncateInterval: -1, resetLog: true);
+                        this.SqlCommands.BulkTo(conDest, sqlDt, destinationObject, columnMappings, ref error, keepOpen: true, timeout: -1);
                         this.spLog?.WriteSplunkLog(taskName, block);
                     }
                     else
@@ -617,7 +617,7 @@ public class Bulker
                 foreach (SqlConnection conDest in conDests)
                 {
                     this.SqlCommands.checkSchemas(conDest, sqlDt, destinationObject, ref error, ref columnMappings, this.spLog);
-                    this.SqlCommands.BulkTo(conDest, sqlRdr, destinationObject, ref error, batchError: true, truncateInterval: -1);
+                    this.SqlCommands.BulkTo(conDest, sqlRdr, destinationObject, ref error, keepOpen: true, timeout: -1);
                 }
             }
         }
@@ -689,7 +689,7 @@ public class Bulker
                         // The previous flag is kept so that only an error raised by this copy logs
                         // as err; an earlier failure still logs info here.
                         bool errorOld = error;
-                        this.SqlCommands.BulkTo(conDest, sqlDt, destinationObject, columnMappings, ref error, batchError: true, truncateInterval: -1);
+                        this.SqlCommands.BulkTo(conDest, sqlDt, destinationObject, columnMappings, ref error, keepOpen: true, timeout: -1);
 
                         iseverity ass;
 

@@ -11,7 +11,7 @@ public class BulkerParams: IxveVel.DataWorker
     public BulkerParams(string taskName, Bulker? bulker = null): base (taskName, bulker, null)
     {
     }
-    public BulkerParams(string taskName, DataWorker.eWellKnownConnections wkSource, DataWorker.eWellKnownConnections[] wkDest, Bulker? bulker = null): base(taskName, wkSource, wkDest, bulker, null)
+    public BulkerParams(string taskName, eWellKnownConnections wkSource, eWellKnownConnections[] wkDest, Bulker? bulker = null): base(taskName, wkSource, wkDest, bulker, null)
     {
     }
 

@@ -166,7 +166,7 @@ namespace IxveVel
                     break;
                 case eWellKnownConnections.sckcenmasterdatal3:
                     // These L3 targets force the alias, overriding any alias the caller passed, so
-                    // Util.aliasorfqdn always decides the final server name.
+                    // SQLHelper.GetSqlServerInstance always decides the final server name.
                     stringBuilder.DataSource = serverMDL3;
                     alias = aliasMDL3;
                     stringBuilder.InitialCatalog = "CalneLorMasterData";
@@ -214,7 +214,7 @@ namespace IxveVel
             if (String.IsNullOrEmpty(stringBuilder.DataSource))
                 return null;
             if (!String.IsNullOrEmpty(alias))
-                stringBuilder.DataSource = Util.aliasorfqdn(stringBuilder.DataSource, alias);
+                stringBuilder.DataSource = SQLHelper.GetSqlServerInstance(alias, stringBuilder.DataSource);
 
             return stringBuilder.ConnectionString;
         }

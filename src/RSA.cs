@@ -39,7 +39,8 @@ namespace IxveVel
             CspParameters cspParams = new CspParameters
             {
                 Flags = CspProviderFlags.UseExistingKey,
-                KeyContainerName = Key_Name
+                KeyContainerName = Key_Name,
+                KeyNumber = (int)KeyNumber.Exchange
             };
 
             if (useMachineStore)
@@ -136,7 +137,8 @@ namespace IxveVel
             CspParameters cspParams = new CspParameters
             {
                 Flags = CspProviderFlags.UseExistingKey,
-                KeyContainerName = Key_Name
+                KeyContainerName = Key_Name,
+                KeyNumber = (int)KeyNumber.Exchange
             };
 
             if (useMachineStore)

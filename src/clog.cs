@@ -618,13 +618,13 @@ namespace IxveVel
             }
         }
         // reset any non persistent values
-        public void KvClear(bool all = true)
+        public void KvClear(bool andPersistent = true)
         {
             if (KeyValues == null)
             {
                 KeyValues = new List<KeyValuePair<skeys, cKeyValue>>();
             }
-            else if(all) { 
+            else if(andPersistent) { 
                 KeyValues.Clear();
             }
             else
@@ -1437,7 +1437,7 @@ namespace IxveVel
             laststepdata = step;
         }
 
-        public void WriteSplunkLog(string module, string step, CLog.iseverity sev,
+        public void WriteSplunkLog(string module, string step = null, CLog.iseverity sev = CLog.iseverity.info,
             string lresultMessage = null, List<KeyValuePair<skeys, cKeyValue>> lKeyValues = null,
             bool checkFlushing = false)
         {
@@ -1541,7 +1541,7 @@ namespace IxveVel
 
 
 
-        public void WriteSplunkLogM(string step, CLog.iseverity sev, string lresultMessage = null,
+        public void WriteSplunkLogM(string step, CLog.iseverity sev = CLog.iseverity.info, string lresultMessage = null,
             [CallerMemberName] string CallerMemberName = "", [CallerFilePath] string sourceFilePath = "",
         [CallerLineNumber] int sourceLineNumber = 0)
         {
@@ -1638,7 +1638,7 @@ namespace IxveVel
             {
                 foreach (SqlError se in e.Errors)
                 {
-                    // The default all=true also removes persistent keys. messages may be null; the
+                    // The default andPersistent=true also removes persistent keys. messages may be null; the
                     // ?. skips appending in that case.
                     this.KvClear();
                     if (se.Number > 0 && se.Number != 8153)
