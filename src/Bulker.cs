@@ -144,9 +144,8 @@ public class Bulker
         return (Bulker.getQrySchemaStatic(rs, dtResult));
     }
     /// <summary>
-    /// Streams each destination directly from a source reader without buffering rows.
-    /// recordsAffected is never increased here, so the return value and the success line always
-    /// report 0.
+    /// Streams each destination directly from a source reader without buffering rows. The return
+    /// value and the success line report the rows that the last destination holds after its copy.
     /// </summary>
     public int ExecuteStream(DataWorker bp, ref bool error)
     {
@@ -213,6 +212,7 @@ public class Bulker
                             {
                                 this.SqlCommands.BulkTo(ellatecCO.Connection, rs, bp.Destinations[indx], schema.bcm, ref error, keepOpen: true, bp, timeout: -1);
                                 rs.Close();
+                                recordsAffected = bp.RecordsRead;
                             }
                         }
                         else
@@ -257,7 +257,7 @@ public class Bulker
     /// <summary>
     /// Like ExecuteStream, but also accepts an in-memory DataTable as the source. Prepare runs
     /// outside the try block, so an exception from it propagates to the caller. The return value is
-    /// always 0.
+    /// the row count of the last destination, as in ExecuteStream.
     /// </summary>
     public int ExecuteDataTable(DataWorker bp, ref bool error)
     {
@@ -323,6 +323,7 @@ public class Bulker
                         {
                             this.SqlCommands.BulkTo(ellatecCO.Connection, bp.SourceDataTable, bp.Destinations[indx], schema.bcm, ref error, true, bp, -1);
                         }
+                        recordsAffected = bp.RecordsRead;
 
                     }
                     else
@@ -466,9 +467,8 @@ public class Bulker
         return (recordsAffected);
     }
     /// <summary>
-    /// Fills a DataTable from sourceQuery and copies it to each connection in conDests. options and
-    /// SqlPa: only alternatefill is evaluated, and the parameters are never attached to the
-    /// command.
+    /// Fills a DataTable from sourceQuery and copies it to each connection in conDests. Of options
+    /// only alternatefill is evaluated; SqlPa are the command's parameters.
     /// </summary>
     public int Execute(string taskName, SqlConnection conSource, SqlConnection[] conDests, string sourceQuery, CommandType sourceType, string destinationObject, int minRecords, ref bool error, bBulkOptions options = bBulkOptions.none, SqlParameter[]? SqlPa = null)
     {
@@ -485,6 +485,7 @@ public class Bulker
             {
                 using (SqlCommand sqlCmd = new SqlCommand(sourceQuery, conSource) { CommandType = sourceType })
                 {
+                    if (SqlPa != null) { sqlCmd.Parameters.AddRange(SqlPa); }
                     this.spLog?.KvAdd(skeys.sqlFrom, conSource.DataSource + "." + conSource.Database + "." + sourceQuery, false);
                     using (SqlDataAdapter sqlAd = new SqlDataAdapter(sqlCmd))
                     {

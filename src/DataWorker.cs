@@ -1045,8 +1045,7 @@ namespace IxveVel
                     _SpLog?.KvClear(true);
 
                 // DataTable sources do not need the source connection, so they go to the in-memory
-                // bulk path without opening it. The return value then stays 0, since RecordsRead
-                // is not set on that path.
+                // bulk path without opening it; there BulkTo sets RecordsRead.
                 if (SourceType!=eSourceType.DataTable)
                     {
                         try

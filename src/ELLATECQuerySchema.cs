@@ -121,7 +121,7 @@ namespace IxveVel
             
             foreach (var c in columns)
             {
-
+                spllog?.WriteSplunkLog("ShowColumns", _Name, CLog.iseverity.info, c.Value.ToString());
             }
         }
         /// <summary>
@@ -301,7 +301,7 @@ namespace IxveVel
         {
             foreach (var c in bcm)
             {
-
+                spllog?.WriteSplunkLog("ShowMapping", _Name, CLog.iseverity.info, $"{c.Value.SourceColumn}={c.Value.DestinationColumn}");
             }
         }
         /// <summary>
@@ -337,9 +337,7 @@ namespace IxveVel
                 if (columns.ContainsKey(name))
                 {
                     ELLATECQuerySchemaColumn sC = columns[name];
-                    // badtable is reset for every matched column, so only the last matched
-                    // column's result decides whether the query is built.
-                    convert = casttotable = badtable = false;
+                    convert = casttotable = false;
                     skiptext = $"[{sC.ColumnName}]";
                     if (dC.DataType.Contains("char") && sC.DataType.Contains("char"))
                     {

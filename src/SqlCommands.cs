@@ -1558,7 +1558,7 @@ int timeout = -1, bool MarkDown = false)
                     DataRow r = dt.Rows[i];
                     if (r.HasErrors == true)
                     {
-                        this.messages.AppendLine($"Error Column {dt.Columns[i].ColumnName} row {i} {r.RowError}");
+                        this.messages.AppendLine($"Error Column {string.Join(",", r.GetColumnsInError().Select(c => c.ColumnName))} row {i} {r.RowError}");
                     }
                 }
             }

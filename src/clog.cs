@@ -557,7 +557,7 @@ namespace IxveVel
             }
             sErr.Append(' ').Append(GetDeepError(sqlEx));
             // Access properties directly instead of iterating Errors if you only want the main one
-            splunkError = $"Sql Error {sqlEx.Number}: ${sErr}";
+            splunkError = $"Sql Error {sqlEx.Number}: {sErr}";
         }
 
         public void WriteException(string taskName, string step, UnhandledExceptionEventArgs Ex)
