@@ -389,7 +389,8 @@ namespace IxveVel
                                 // These error numbers mean the server could not be reached or
                                 // timed out, so the object is flagged unreachable. Other SQL
                                 // errors, such as login failures, keep it reachable.
-                                if (e.Number == -1 || // catch a connection not open
+                                if (e.Number == 0 || // catch a connection that could not be made (managed SNI)
+                                    e.Number == -1 || // catch a connection not open
                                     e.Number == 2 || //catch a timeout expired
                                     e.Number == 53 || //catch sql server instance bestaat niet instance not found
                                     e.Number == 258) // catch a connection taking too long to open
@@ -424,7 +425,8 @@ namespace IxveVel
                                 }
                                 catch (SqlException ex)
                                 {
-                                    if (ex.Number == -1 || // catch a connection not open
+                                    if (ex.Number == 0 || // catch a connection that could not be made (managed SNI)
+                                        ex.Number == -1 || // catch a connection not open
                                         ex.Number == 2 || //catch a timeout expired
                                         ex.Number == 53) //catch sql server instance bestaat niet instance not found
                                         isReachable = false;

@@ -1,0 +1,134 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using IxveVel;
+using Xunit;
+
+[Collection("SQL Server stand-in")]
+public class ConnectionTests
+{
+    readonly StandIn sql;
+    public ConnectionTests(StandIn sql) { this.sql = sql; }
+
+    [Fact]
+    public void SqlExceptionsAreLoggedWithTheirNumber()
+    {
+        string proc = LogFile.Unique("sqlerr");
+        var log = new CLog(proc);
+        string table = LogFile.Unique("K");
+        sql.Run("src", $"create table {table} (id int not null primary key)");
+        sql.Run("src", $"insert into {table} (id) values (@id)", ("@id", 1));
+        using (var c = sql.Open("src"))
+        {
+            foreach (string text in new[] { "select * from nothere", $"insert into {table} (id) values (1)" })
+            {
+                try { new SqlCommand(text, c).ExecuteNonQuery(); }
+                catch (SqlException ex) { log.WriteException("task", "step", ex); }
+            }
+        }
+        log.CloseSplunkLog();
+        string[] lines = LogFile.Lines(proc);
+        Assert.Contains(lines, l => l.Contains("severity=\"err\"") && l.Contains("result=\"Sql Error 208: [SqlException] -> [SqlException] (SQL 208): Invalid object name 'nothere'."));
+        Assert.Contains(lines, l => l.Contains("result=\"Sql Error 2627: Unique constraint violation [SqlException]"));
+    }
+
+    [Fact]
+    public void ServerMessagesBecomeLogLines()
+    {
+        string proc = LogFile.Unique("sqlinfo");
+        var log = new CLog(proc) { MaxLevel = CLog.iseverity.debug };
+        using (var co = new ELLATECConnection(sql.ConnectionString("src"), spl: log, AddMessageLog: true))
+        {
+            co.Open();
+            new SqlCommand("print 'from the extension'", co.Connection).ExecuteNonQuery();
+        }
+        using (var c = new SqlConnection(sql.ConnectionString("src")))
+        {
+            log.ConnectInfoMessageLog(c);
+            c.Open();
+            new SqlCommand("print 'from CLog'", c).ExecuteNonQuery();
+        }
+        log.CloseSplunkLog();
+        string[] lines = LogFile.Lines(proc);
+        Assert.Contains(lines, l => l.Contains("severity=\"debug\"") && l.Contains("module=\"Connection_InfoMessageLog\"") && l.Contains("result=\"from the extension\""));
+        Assert.Contains(lines, l => l.Contains("result=\"from CLog\""));
+    }
+
+    [Fact]
+    public void OpenWithRetriesOpensOnceAndLeavesAnOpenConnection()
+    {
+        using var c = new SqlConnection(sql.ConnectionString("src"));
+        Assert.True(c.OpenWithRetries(out bool wasOpen, out int trial));
+        Assert.False(wasOpen);
+        Assert.Equal(2, trial);
+        Assert.False(c.OpenWithRetries(out wasOpen, out _));
+        Assert.True(wasOpen);
+        Assert.Equal(ConnectionState.Open, c.State);
+    }
+
+    [Fact]
+    public void ConnectionOpensClosesAndKeepsADoOpenConnection()
+    {
+        string proc = LogFile.Unique("eco");
+        var log = new CLog(proc);
+        var co = new ELLATECConnection(sql.ConnectionString("src"), applicationName: "app", DoOpen: true, spl: log);
+        Assert.Equal(ConnectionState.Open, co.State);
+        Assert.False(co.Close());
+        Assert.Equal(ConnectionState.Open, co.State);
+        Assert.True(co.Close(force: true));
+        Assert.Equal(ConnectionState.Closed, co.State);
+        Assert.True(co.Open());
+        co.Dispose();
+        Assert.Null(co.Connection);
+        Assert.False(co.Open());
+        Assert.False(co.isReachable);
+        log.CloseSplunkLog();
+        Assert.Contains(LogFile.Lines(proc), l => l.Contains("module=\"ELLATECConnection Open\"") && l.Contains("sqlDatabase=\"src\""));
+        Assert.Contains(LogFile.Lines(proc), l => l.Contains("module=\"ELLATECConnection Open\"") && l.Contains("result=\"Null or not reachable connection\""));
+    }
+
+    [Fact]
+    public void PortWhereNothingListensIsUnreachable()
+    {
+        using var co = new ELLATECConnection(StandIn.Unreachable(), connectTO: 1);
+        Assert.True(co.isReachable);
+        Assert.False(co.Open());
+        Assert.False(co.isReachable);
+    }
+
+    [Fact]
+    public void ConnectionsAreKeptByKeyAndChecked()
+    {
+        var cons = new ELLATECConnections("app", spl: new CLog(LogFile.Unique("ecos")));
+        var first = cons.Create(-1, sql.ConnectionString("src"));
+        var second = cons.Create(-1, sql.ConnectionString("dst"));
+        Assert.Same(second, cons[1]);
+        Assert.Equal("dst", cons.Create(7, "127.0.0.1," + sql.Port, "dst").Connection.Database);
+        Assert.Equal(8, cons.Create(-1, sql.ConnectionString("src")).RequestedIndex);
+        cons.Set(3, new SqlConnection(sql.ConnectionString("dst2")));
+        Assert.Equal(5, cons.Length);
+        Assert.Throws<ArgumentException>(() => cons[0] = first);
+        cons.Clear();
+        cons[0] = first;
+        cons[1] = second;
+        Assert.True(cons.CheckCollection());
+        first.Open();
+        cons.CloseAll();
+        Assert.Equal(ConnectionState.Closed, first.State);
+
+        cons.Set(2, eWellKnownConnections.none);
+        Assert.False(cons.CheckCollection());
+        Assert.True(cons[0].isReachable);
+        Assert.False(cons[2].isReachable);
+    }
+
+    [Fact]
+    public void ExecutePermissionFollowsTheObject()
+    {
+        string procName = LogFile.Unique("p");
+        sql.Run("src", $"create procedure dbo.{procName} as select 1");
+        Assert.True(Security.HasExecutePerms(sql.ConnectionString("src"), "dbo." + procName));
+        Assert.False(Security.HasExecutePerms(sql.ConnectionString("src"), "dbo.nosuchproc"));
+        Assert.True(Security.HasExecutePerms("", "dbo." + procName, resultOnFailure: true));
+    }
+}
