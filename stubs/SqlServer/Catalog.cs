@@ -7,6 +7,7 @@ sealed class Column
     public SqlType Type;
     public bool Nullable = true, Identity;
     public long IdentitySeed = 1, IdentityStep = 1;
+    public ScalarExpression Default;
 }
 
 sealed class ForeignKey

@@ -33,7 +33,14 @@ sealed class Connection
             {
                 var msg = Packets.Read(stream);
                 if (msg == null) break;
-                var (type, data) = msg.Value;
+                var (type, status, data) = msg.Value;
+                // A pooled connection asks for a reset (sp_reset_connection) with its next request.
+                if ((status & 0x18) != 0)
+                    lock (server.Lock)
+                    {
+                        session.FmtOnly = false;
+                        if ((status & 0x08) != 0) engine.Rollback();
+                    }
                 byte[] reply;
                 switch (type)
                 {
@@ -50,7 +57,8 @@ sealed class Connection
                         lock (server.Lock) { reply = Request(type, data); }
                         break;
                 }
-                if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null) Console.Error.WriteLine($"<- {type} {Convert.ToHexString(data.Length > 600 ? data[..600] : data)}\n-> {Convert.ToHexString(reply.Length > 600 ? reply[..600] : reply)}");
+                if (Environment.GetEnvironmentVariable("STANDIN_TRACE") is string trace)
+                    lock (server) File.AppendAllText(trace, $"<- {type} {Convert.ToHexString(data.Length > 600 ? data[..600] : data)}\n-> {Convert.ToHexString(reply.Length > 600 ? reply[..600] : reply)}\n");
                 Packets.Write(stream, Packets.Reply, reply, session.Spid);
             }
         }

@@ -221,7 +221,7 @@ sealed partial class Engine
         var fks = new List<(ForeignKeyConstraintDefinition fk, string column)>();
         foreach (var c in s.Definition.ColumnDefinitions)
         {
-            var col = new Column { Name = c.ColumnIdentifier.Value, Type = TypeOf(c.DataType) };
+            var col = new Column { Name = c.ColumnIdentifier.Value, Type = TypeOf(c.DataType), Default = c.DefaultConstraint?.Expression };
             if (c.IdentityOptions != null)
             {
                 col.Identity = true; col.Nullable = false;
@@ -313,7 +313,7 @@ sealed partial class Engine
         for (int i = 0; i < row.Length; i++)
         {
             var c = t.Columns[i];
-            object v = values[i];
+            object v = !given[i] && c.Default != null ? Eval(c.Default, new Row(new Scope())) : values[i];
             if (c.Identity && !(keepIdentity && given[i] && v != null))
             {
                 v = t.IdentityNext;

@@ -120,7 +120,10 @@ sealed partial class Engine
                         scope.Vars[pname] = new Variable { Type = type, Value = arg.name != null || arg.value != null ? type.Convert(arg.value) : null, Output = isOut };
                     }
                 }
-                Run(Parse(stmt), scope, reply);
+                // SET options that the statement changes end with it, as they do in SQL Server.
+                bool fmtOnly = ses.FmtOnly;
+                try { Run(Parse(stmt), scope, reply); }
+                finally { ses.FmtOnly = fmtOnly; }
                 foreach (var v in scope.Vars.Where(v => v.Value.Output)) outputs.Add((v.Key, v.Value.Type, v.Value.Value));
                 return 0;
             }
@@ -139,10 +142,10 @@ sealed partial class Engine
                 throw new SqlError(201, $"Procedure or function '{name}' expects parameter '{p.VariableName.Value}', which was not supplied.");
             pscope.Vars[p.VariableName.Value] = new Variable { Type = t, Value = t.Convert(given ? arg.value : Eval(p.Value, new Row(pscope))), Output = p.Modifier == ParameterModifier.Output };
         }
-        bool wasInProc = reply.InProc;
+        bool wasInProc = reply.InProc, wasFmtOnly = ses.FmtOnly;
         reply.InProc = true;
         try { Run(proc.Body.Statements, pscope, reply); }
-        finally { reply.InProc = wasInProc; }
+        finally { reply.InProc = wasInProc; ses.FmtOnly = wasFmtOnly; }
         foreach (var v in pscope.Vars.Where(v => v.Value.Output)) outputs.Add((v.Key, v.Value.Type, v.Value.Value));
         return pscope.ReturnStatus ?? 0;
     }

@@ -6,21 +6,26 @@ static class Packets
 {
     public const byte SqlBatch = 1, Rpc = 3, Reply = 4, Attention = 6, BulkLoad = 7, TransactionManager = 14, Login7 = 16, PreLogin = 18;
 
-    /// <summary>Reads one message (all packets up to end of message); null when the client has gone.</summary>
-    public static (byte type, byte[] data)? Read(Stream s)
+    /// <summary>
+    /// Reads one message (all packets up to end of message) and the status of its first packet;
+    /// null when the client has gone.
+    /// </summary>
+    public static (byte type, byte status, byte[] data)? Read(Stream s)
     {
         var body = new MemoryStream();
         byte type = 0;
+        int status = -1;
         var header = new byte[8];
         while (true)
         {
             if (!Fill(s, header)) return null;
             type = header[0];
+            if (status < 0) status = header[1];
             int len = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2));
             var payload = new byte[len - 8];
             if (!Fill(s, payload)) return null;
             body.Write(payload);
-            if ((header[1] & 1) != 0) return (type, body.ToArray());
+            if ((header[1] & 1) != 0) return (type, (byte)status, body.ToArray());
         }
     }
 
