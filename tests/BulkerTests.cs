@@ -1,0 +1,106 @@
+using System.Data;
+using System.Data.SqlClient;
+using System.Text;
+using IxveVel;
+using Xunit;
+
+[Collection("SQL Server stand-in")]
+public class BulkerTests
+{
+    readonly StandIn sql;
+    readonly CLog log = new CLog(LogFile.Unique("bulker"));
+    public BulkerTests(StandIn sql) { this.sql = sql; }
+
+    string People(string db, int rows, string t = null)
+    {
+        t ??= LogFile.Unique("P");
+        sql.Run(db, $"create table dbo.{t} (id int not null primary key, name nvarchar(50) not null)");
+        for (int i = 1; i <= rows; i++)
+            sql.Run(db, $"insert into dbo.{t} (id, name) values (@id, @name)", ("@id", i), ("@name", "name" + i));
+        return t;
+    }
+
+    SqlConnection Co(string db) => new SqlConnection(sql.ConnectionString(db));
+
+    [Fact]
+    public void WorkerIsFilledCheckedAndLoaded()
+    {
+        string t = People("src", 3);
+        People("dst", 1, t);
+        var bulker = new Bulker(log, IsHTML: false);
+        var dw = new DataWorker("fill", new ELLATECConnection(Co("src")), new ELLATECConnection(Co("dst")), bulker) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + t };
+        bool error = false;
+        Assert.Equal(3, bulker.Execute(dw, ref error));
+        Assert.False(error);
+        Assert.Equal(3, sql.Count("dst", "dbo." + t));
+        Assert.Contains("Success: BulkLoad=`fill`, records=3", bulker.messages.ToString());
+
+        dw.Reset("few", dw.SourceConnection, new ELLATECConnection(Co("dst2")));
+        People("dst2", 1, t);
+        dw.SourceQuery = $"select id, name from dbo.{t}";
+        dw.Destination = "dbo." + t;
+        dw.MinRecords = 4;
+        Assert.Equal(0, bulker.Execute(dw, ref error));
+        Assert.True(error);
+        Assert.Equal(1, sql.Count("dst2", "dbo." + t));
+        Assert.Contains("Error:Query=`few`, records= 3,minRecords=4", bulker.messages.ToString());
+    }
+
+    [Fact]
+    public void QueryWithParametersLoadsEveryDestination()
+    {
+        string t = People("src", 3);
+        People("dst", 0, t);
+        People("dst2", 2, t);
+        var bulker = new Bulker(log, IsHTML: false);
+        bool error = false;
+        int n = bulker.Execute("query", Co("src"), new[] { Co("dst"), Co("dst2") }, $"select id, name from dbo.{t} where id > @min", CommandType.Text, "dbo." + t, 1, ref error,
+            SqlPa: new[] { new SqlParameter("@min", 1) });
+        Assert.False(error);
+        Assert.Equal(2, n);
+        Assert.Equal(new[] { "name2", "name3" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
+        Assert.Equal(new[] { "name2", "name3" }, sql.Column("dst2", $"select name from dbo.{t} order by id"));
+
+        sql.Run("src", $"create procedure dbo.{t}_get as select id, name from dbo.{t}");
+        Assert.Equal(3, bulker.Execute("procedure", Co("src"), Co("dst"), $"dbo.{t}_get", CommandType.StoredProcedure, "dbo." + t, 0, ref error, Bulker.bBulkOptions.alternatefill));
+        Assert.Equal(3, sql.Count("dst", "dbo." + t));
+
+        Assert.Equal(3, bulker.Execute("few", Co("src"), Co("dst2"), $"select id, name from dbo.{t}", CommandType.Text, "dbo." + t, 5, ref error));
+        Assert.True(error);
+        Assert.Equal(2, sql.Count("dst2", "dbo." + t));
+        Assert.Contains("Error:Query=`few`, records= 3,minRecords=5", bulker.messages.ToString());
+    }
+
+    [Fact]
+    public void ReaderIsStreamedIntoTheDestination()
+    {
+        string t = People("src", 3);
+        People("dst", 1, t);
+        var bulker = new Bulker(log);
+        using var source = sql.Open("src");
+        string query = $"select id, name from dbo.{t}";
+        using var reader = new SqlCommand(query, source).ExecuteReader();
+        bool error = false;
+        StringBuilder none = null;
+        bulker.Execute("reader", reader, new[] { Co("dst") }, query, CommandType.Text, "dbo." + t, 0, ref error, ref none);
+        Assert.False(error);
+        Assert.Equal(new[] { "name1", "name2", "name3" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
+    }
+
+    [Fact]
+    public void QuerySchemaBecomesDataTableColumns()
+    {
+        string t = LogFile.Unique("Q");
+        sql.Run("src", $"create table dbo.{t} (id int identity(1,1) not null, name nvarchar(20) null, amount decimal(10,2) not null)");
+        var table = new DataTable();
+        using var c = Co("src");
+        Assert.Equal(3, Bulker.getQrySchemaStatic(table, new SqlCommand($"select * from dbo.{t}", c), keepOpen: false));
+        Assert.Equal(ConnectionState.Closed, c.State);
+        Assert.Equal(typeof(string), table.Columns["name"].DataType);
+        Assert.Equal(20, table.Columns["name"].MaxLength);
+        Assert.True(table.Columns["name"].AllowDBNull);
+        Assert.Equal(typeof(decimal), table.Columns["amount"].DataType);
+        Assert.False(table.Columns["amount"].AllowDBNull);
+        Assert.True(table.Columns["id"].AutoIncrement);
+    }
+}
