@@ -107,6 +107,10 @@ public class CLogTests
 
         log.WriteException("task", "step", caught);
         log.WriteException("short", caught);
+        log.WriteException("unhandled", "u", new UnhandledExceptionEventArgs(new Exception("boom"), true));
+        var unobserved = new System.Threading.Tasks.UnobservedTaskExceptionEventArgs(new AggregateException(new Exception("a"), new AggregateException(new Exception("b"))));
+        log.WriteException("tasks", "t", unobserved);
+        Assert.True(unobserved.Observed);
         log.WriteSplunkLogM("mstep");
         log.syslog(0, 3, "sysmsg");
         var dt = new DataTable("TE");
@@ -127,6 +131,8 @@ public class CLogTests
         string[] lines = LogFile.Lines(proc);
         Assert.Contains(lines, l => l.Contains("severity=\"err\"") && l.Contains("module=\"task\" modulestep=\"step\"") && l.Contains("result=\"[InvalidOperationException] -> [ArgumentException]: inner"));
         Assert.Contains(lines, l => l.Contains("module=\"ErrorsAndMessagesAreWrittenWithTheirSeverity\" modulestep=\"short\""));
+        Assert.Contains(lines, l => l.Contains("severity=\"emerg\"") && l.Contains("module=\"unhandled\"") && l.Contains("result=\"boom\""));
+        Assert.Contains(lines, l => l.Contains("module=\"tasks\"") && l.Contains("result=\"Unobserved Task Error:a;b;\""));
         Assert.Contains(lines, l => l.Contains("modulestep=\"mstep\"") && l.Contains("sourceFilePath=") && l.Contains("CLogTests.cs"));
         Assert.Contains(lines, l => l.Contains("severity=\"err\"") && l.Contains("result=\"sysmsg\"") && l.Contains("PRI=\"14\""));
         Assert.Contains(lines, l => l.Contains("result=\"Table Error\"") && l.Contains("sqlTableName=\"TE\"") && l.Contains("sqlColumnNames=\"Names:a;\""));
