@@ -11,22 +11,14 @@ public class BulkerTests
     readonly CLog log = new CLog(LogFile.Unique("bulker"));
     public BulkerTests(StandIn sql) { this.sql = sql; }
 
-    string People(string db, int rows, string t = null)
-    {
-        t ??= LogFile.Unique("P");
-        sql.Run(db, $"create table dbo.{t} (id int not null primary key, name nvarchar(50) not null)");
-        for (int i = 1; i <= rows; i++)
-            sql.Run(db, $"insert into dbo.{t} (id, name) values (@id, @name)", ("@id", i), ("@name", "name" + i));
-        return t;
-    }
 
     SqlConnection Co(string db) => new SqlConnection(sql.ConnectionString(db));
 
     [Fact]
     public void WorkerIsFilledCheckedAndLoaded()
     {
-        string t = People("src", 3);
-        People("dst", 1, t);
+        string t = sql.People("src", 3);
+        sql.People("dst", 1, t);
         var bulker = new Bulker(log, IsHTML: false);
         var dw = new DataWorker("fill", new ELLATECConnection(Co("src")), new ELLATECConnection(Co("dst")), bulker) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + t };
         bool error = false;
@@ -36,7 +28,7 @@ public class BulkerTests
         Assert.Contains("Success: BulkLoad=`fill`, records=3", bulker.messages.ToString());
 
         dw.Reset("few", dw.SourceConnection, new ELLATECConnection(Co("dst2")));
-        People("dst2", 1, t);
+        sql.People("dst2", 1, t);
         dw.SourceQuery = $"select id, name from dbo.{t}";
         dw.Destination = "dbo." + t;
         dw.MinRecords = 4;
@@ -49,9 +41,9 @@ public class BulkerTests
     [Fact]
     public void QueryWithParametersLoadsEveryDestination()
     {
-        string t = People("src", 3);
-        People("dst", 0, t);
-        People("dst2", 2, t);
+        string t = sql.People("src", 3);
+        sql.People("dst", 0, t);
+        sql.People("dst2", 2, t);
         var bulker = new Bulker(log, IsHTML: false);
         bool error = false;
         int n = bulker.Execute("query", Co("src"), new[] { Co("dst"), Co("dst2") }, $"select id, name from dbo.{t} where id > @min", CommandType.Text, "dbo." + t, 1, ref error,
@@ -74,8 +66,8 @@ public class BulkerTests
     [Fact]
     public void ReaderIsStreamedIntoTheDestination()
     {
-        string t = People("src", 3);
-        People("dst", 1, t);
+        string t = sql.People("src", 3);
+        sql.People("dst", 1, t);
         var bulker = new Bulker(log);
         using var source = sql.Open("src");
         string query = $"select id, name from dbo.{t}";

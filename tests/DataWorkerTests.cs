@@ -13,22 +13,13 @@ public class DataWorkerTests
     readonly string proc = LogFile.Unique("worker");
     public DataWorkerTests(StandIn sql) { this.sql = sql; log = new CLog(proc); }
 
-    /// <summary>A table of people (id, name) in database db, with rows 1..rows, under name t or a new one.</summary>
-    string People(string db, int rows, string t = null, string extra = "")
-    {
-        t ??= LogFile.Unique("P");
-        sql.Run(db, $"create table dbo.{t} (id int not null primary key, name nvarchar(50) not null{extra})");
-        for (int i = 1; i <= rows; i++)
-            sql.Run(db, $"insert into dbo.{t} (id, name) values (@id, @name)", ("@id", i), ("@name", "name" + i));
-        return t;
-    }
 
     ELLATECConnection Co(string db) => new ELLATECConnection(sql.ConnectionString(db), spl: log);
 
     [Fact]
     public void DataTableComesFromAQueryOrAProcedureWithParameters()
     {
-        string t = People("src", 3);
+        string t = sql.People("src", 3);
         sql.Run("src", $"create procedure dbo.{t}_get @min int as select name from dbo.{t} where id >= @min order by id");
         var src = Co("src");
         var dw = new DataWorker("table", src, (ELLATECConnection)null, new Bulker(log))
@@ -49,7 +40,7 @@ public class DataWorkerTests
     [Fact]
     public void ScalarAndNonQueryRunWithParameters()
     {
-        string t = People("src", 3);
+        string t = sql.People("src", 3);
         var dw = new DataWorker("scalar", Co("src"), (ELLATECConnection)null, new Bulker(log))
         {
             SourceQuery = $"select count(*) from dbo.{t} where name like @p",
@@ -101,9 +92,9 @@ public class DataWorkerTests
     [Fact]
     public void StreamCopiesAQueryIntoEveryDestination()
     {
-        string t = People("src", 3);
-        People("dst", 5, t);
-        People("dst2", 1, t);
+        string t = sql.People("src", 3);
+        sql.People("dst", 5, t);
+        sql.People("dst2", 1, t);
         var bulker = new Bulker(log, IsHTML: false);
         var dw = new DataWorker("stream", Co("src"), new[] { Co("dst"), Co("dst2") }, bulker)
         {
@@ -122,9 +113,9 @@ public class DataWorkerTests
     [Fact]
     public void StreamTakesAProcedureOrACommand()
     {
-        string t = People("src", 3);
+        string t = sql.People("src", 3);
         sql.Run("src", $"create procedure dbo.{t}_all as select id, name from dbo.{t}");
-        People("dst", 0, t);
+        sql.People("dst", 0, t);
         var bulker = new Bulker(log);
         var dw = new DataWorker("procedure", Co("src"), Co("dst"), bulker) { SourceStoredProcedure = $"dbo.{t}_all", Destination = "dbo." + t };
         bool error = false;
@@ -140,8 +131,8 @@ public class DataWorkerTests
     [Fact]
     public void TooFewRecordsOrAnUnfillableColumnKeepTheOldRows()
     {
-        string t = People("src", 3);
-        People("dst", 1, t);
+        string t = sql.People("src", 3);
+        sql.People("dst", 1, t);
         var dw = new DataWorker("few", Co("src"), Co("dst"), new Bulker(log)) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + t, MinRecords = 5 };
         bool error = false;
         dw.ExecuteStream(ref error);
@@ -150,7 +141,7 @@ public class DataWorkerTests
         Assert.Equal("Not enough records 3<5", dw.GetErrormessage());
         Assert.Equal(new[] { "name1" }, sql.Column("dst", $"select name from dbo.{t}"));
 
-        People("dst2", 1, t, ", code int not null default 0");
+        sql.People("dst2", 1, t, ", code int not null default 0");
         error = false;
         dw = new DataWorker("unfillable", Co("src"), Co("dst2"), new Bulker(log)) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + t };
         Assert.Equal(0, dw.ExecuteStream(ref error));
@@ -161,8 +152,8 @@ public class DataWorkerTests
     [Fact]
     public void TruncateDestSetsReferencingKeysNocheckAndBack()
     {
-        string t = People("src", 3);
-        People("dst", 2, t);
+        string t = sql.People("src", 3);
+        sql.People("dst", 2, t);
         string child = t + "_child";
         sql.Run("dst", $"create table dbo.{child} (id int not null primary key, pid int null, constraint FK_{child} foreign key (pid) references dbo.{t} (id))");
         sql.Run("dst", $"insert into dbo.{child} (id, pid) values (1, 1)");
@@ -198,7 +189,7 @@ public class DataWorkerTests
     [Fact]
     public void StreamFromADataTable()
     {
-        string t = People("dst", 1);
+        string t = sql.People("dst", 1);
         var dt = new DataTable("memory");
         dt.Columns.Add("id", typeof(int));
         dt.Columns.Add("name", typeof(string));
@@ -214,7 +205,7 @@ public class DataWorkerTests
     [Fact]
     public void HelpersLoadParametersFillAndDescribeTheSource()
     {
-        string t = People("src", 2);
+        string t = sql.People("src", 2);
         sql.Run("src", $"create procedure dbo.{t}_get @min int, @label nvarchar(10) = N'x' as select id, name, @label as label from dbo.{t} where id >= @min");
         var src = Co("src");
         var dw = new DataWorker("helpers", src, (ELLATECConnection)null, new Bulker(log));
@@ -251,8 +242,8 @@ public class DataWorkerTests
     [Fact]
     public void ResetFormsAndTheOlderNameBulkerParams()
     {
-        string t = People("src", 2);
-        People("dst", 0, t);
+        string t = sql.People("src", 2);
+        sql.People("dst", 0, t);
         var bulker = new Bulker(log);
         var source = new SqlConnection(sql.ConnectionString("src"));
         var bp = new BulkerParams("old name", source, new SqlConnection(sql.ConnectionString("dst")), bulker) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + t };

@@ -12,21 +12,13 @@ public class SqlCommandsTests
     readonly SqlCommands sc;
     public SqlCommandsTests(StandIn sql) { this.sql = sql; sc = new SqlCommands(log, false, null); }
 
-    string People(string db, int rows, string t = null)
-    {
-        t ??= LogFile.Unique("P");
-        sql.Run(db, $"create table dbo.{t} (id int not null primary key, name nvarchar(50) not null)");
-        for (int i = 1; i <= rows; i++)
-            sql.Run(db, $"insert into dbo.{t} (id, name) values (@id, @name)", ("@id", i), ("@name", "name" + i));
-        return t;
-    }
 
     SqlConnection Co(string db) => new SqlConnection(sql.ConnectionString(db));
 
     [Fact]
     public void DeleteOrTruncateInsideTheCallersTransaction()
     {
-        string t = People("dst", 2), child = LogFile.Unique("C");
+        string t = sql.People("dst", 2), child = LogFile.Unique("C");
         sql.Run("dst", $"create table dbo.{child} (id int not null, pid int null, constraint FK_{child} foreign key (pid) references dbo.{t} (id))");
         sql.Run("dst", $"insert into dbo.{child} (id, pid) values (1, 2)");
         using var c = sql.Open("dst");
@@ -60,7 +52,7 @@ public class SqlCommandsTests
     [Fact]
     public void ProceduresAndBatchesAreCounted()
     {
-        string t = People("src", 3);
+        string t = sql.People("src", 3);
         sql.Run("src", $"create procedure dbo.{t}_two as select id from dbo.{t}; select 1 as one");
         bool error = false;
         Assert.Equal(4, sc.ExecProc(Co("src"), $"dbo.{t}_two", 0, ref error, keepOpen: false));
@@ -74,7 +66,7 @@ public class SqlCommandsTests
     [Fact]
     public void ScalarProcedureReturnsItsValue()
     {
-        string t = People("src", 3);
+        string t = sql.People("src", 3);
         sql.Run("src", $"create procedure dbo.{t}_max as select max(id) from dbo.{t}");
         bool error = false;
         var co = Co("src");
@@ -86,7 +78,7 @@ public class SqlCommandsTests
     [Fact]
     public void BulkToLoadsATableOrAReader()
     {
-        string t = People("dst", 1);
+        string t = sql.People("dst", 1);
         var dt = new DataTable();
         dt.Columns.Add("name", typeof(string));
         dt.Columns.Add("id", typeof(int));
@@ -97,7 +89,7 @@ public class SqlCommandsTests
         Assert.False(sc.BulkTo(Co("dst"), dt, "dbo." + t, map, ref error, keepOpen: false));
         Assert.Equal(new[] { "seven", "eight" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
 
-        string s = People("src", 3);
+        string s = sql.People("src", 3);
         using var source = sql.Open("src");
         using var reader = new SqlCommand($"select id, name from dbo.{s}", source).ExecuteReader();
         Assert.False(sc.BulkTo(Co("dst"), reader, "dbo." + t, ref error, keepOpen: false));
@@ -146,7 +138,7 @@ public class SqlCommandsTests
         for (int i = 0; i < 25 && db == null; i++)
             if ((int)sql.Run("locks" + i, "select DB_ID()") == 25) db = "locks" + i;
         Assert.NotNull(db);
-        string t = People(db, 1);
+        string t = sql.People(db, 1);
         using var holder = sql.Open(db);
         var tran = holder.BeginTransaction();
         new SqlCommand($"insert into dbo.{t} (id, name) values (2, N'locked')", holder, tran).ExecuteNonQuery();
@@ -168,7 +160,7 @@ public class SqlCommandsTests
     [Fact]
     public void PermissionsAreReadFromTheServer()
     {
-        string t = People("src", 0);
+        string t = sql.People("src", 0);
         sql.Run("src", $"create procedure dbo.{t}_p as select 1");
         bool error = false;
         Assert.True(sc.CheckAlterPermissions(Co("src"), ref error));
@@ -185,7 +177,7 @@ public class SqlCommandsTests
     [Fact]
     public void TablesComeFromTextOrProcedures()
     {
-        string t = People("src", 2);
+        string t = sql.People("src", 2);
         sql.Run("src", $"create procedure dbo.{t}_get as select name from dbo.{t} order by id");
         bool error = false;
         Assert.Equal(2, sc.GetTable(Co("src"), $"select * from dbo.{t}", 0, ref error, isProc: false).Rows.Count);

@@ -63,6 +63,16 @@ public sealed class StandIn : IDisposable
         return cmd.ExecuteScalar();
     }
 
+    /// <summary>A table of people (id, name) in database db with rows 1..rows, under name t or a new one.</summary>
+    public string People(string database, int rows, string t = null, string extra = "")
+    {
+        t ??= LogFile.Unique("P");
+        Run(database, $"create table dbo.{t} (id int not null primary key, name nvarchar(50) not null{extra})");
+        for (int i = 1; i <= rows; i++)
+            Run(database, $"insert into dbo.{t} (id, name) values (@id, @name)", ("@id", i), ("@name", "name" + i));
+        return t;
+    }
+
     public int Count(string database, string table) => (int)Run(database, $"select count(*) from {table}");
 
     public string[] Column(string database, string sql)
