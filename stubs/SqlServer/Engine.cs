@@ -28,7 +28,7 @@ sealed partial class Engine
         var parser = new TSql160Parser(true);
         var script = parser.Parse(new StringReader(sql), out IList<ParseError> errors) as TSqlScript;
         if (errors.Count > 0)
-            throw new SqlError(102, errors[0].Message.Replace("Incorrect syntax near", "Incorrect syntax near").TrimEnd('.') + ".");
+            throw new SqlError(102, errors[0].Message);
         return script.Batches.SelectMany(b => b.Statements).ToList();
     }
 
@@ -146,8 +146,6 @@ sealed partial class Engine
         scope.Vars.TryGetValue(name, out var v) ? v : throw new SqlError(137, $"Must declare the scalar variable \"{name}\".");
 
     // ---------------------------------------------------------------- names and catalog
-
-    static string Unquote(string name) => name.StartsWith("[") && name.EndsWith("]") ? name[1..^1].Replace("]]", "]") : name;
 
     /// <summary>Splits "db.schema.name", "[schema].[name]" or "name" into its parts, unquoted.</summary>
     static List<string> NameParts(string name)

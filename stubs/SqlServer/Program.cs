@@ -2,6 +2,7 @@
 // It is not SQL Server: databases live in memory for the life of the process, any SQL login is
 // accepted and holds every permission, and encryption is not supported (connect with Encrypt=false).
 // Usage: SqlServerStandIn <port>   (0 takes a free port; the port in use is printed first)
+// With STANDIN_TRACE=<file> every request and reply is appended to that file in hex.
 using System.Net;
 using System.Net.Sockets;
 

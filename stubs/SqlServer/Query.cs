@@ -28,7 +28,7 @@ sealed partial class Engine
         var spec = s.QueryExpression as QuerySpecification;
         if (spec != null && spec.SelectElements.All(e => e is SelectSetVariable))
         {
-            var rs = Query(s.QueryExpression, scope, assign: true);
+            Query(s.QueryExpression, scope, assign: true);
             return;
         }
         reply.Result(Query(s.QueryExpression, scope), ses.FmtOnly);

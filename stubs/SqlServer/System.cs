@@ -273,7 +273,7 @@ sealed partial class Engine
                 if ((status & 2) == 0 || (status & 1) != 0) args.Add((pname.Length == 0 ? null : pname, value, (status & 1) != 0));
                 if (pname.Length > 0) types[pname] = ti.ToSqlType();
             }
-            bool last = !r.More || r.Pos + 1 >= 0 && Last(r);
+            bool last = !r.More;
             var outputs = new List<(string, SqlType, object)>();
             int statusCode = 0;
             bool failed = false;
@@ -295,6 +295,4 @@ sealed partial class Engine
             if (r.More) r.Byte();
         }
     }
-
-    static bool Last(TdsReader r) => !r.More;
 }
