@@ -12,8 +12,6 @@ sealed class Row
     public List<Binding> Bindings;
     public object[] Values;
     public List<object[]> Group;
-    public ResultSet Projected;
-    public object[] ProjectedValues;
     public Row(Scope scope, List<Binding> bindings = null, object[] values = null)
     { Scope = scope; Bindings = bindings ?? new List<Binding>(); Values = values ?? Array.Empty<object>(); }
 }
