@@ -151,7 +151,9 @@ namespace IxveVel
                     FKs.Load(reader);
                     reader.Close();
 
-                    commandText = "truncate table " + TableName;
+                    // SQL Server refuses to truncate a table that a foreign key references, even
+                    // with the key set NOCHECK, so such a table is emptied with DELETE.
+                    commandText = (FKs.Rows.Count > 0 ? "delete from " : "truncate table ") + TableName;
                 }
                 else
                 {
@@ -169,7 +171,7 @@ namespace IxveVel
                         {
                             sqlCon.OpenWithRetries(out alreadyopen, out _, 10);
                         }
-                        // The referencing constraints are disabled before the truncate and enabled
+                        // The referencing constraints are disabled before the delete and enabled
                         // again after it. These statements run through getFK on the separate
                         // connection, not inside the transaction.
                         if (truncatedest && FKs != null && getFK != null)
@@ -706,7 +708,8 @@ namespace IxveVel
         /// <summary>
         /// Streams dt into destTable using the column mappings in bcm, taken in key order. The
         /// options, batch size and task name come from bp. TRUNCATE is used only when bp.Options is
-        /// truncatedest, otherwise DELETE. Results and errors are written back into bp.
+        /// truncatedest and no foreign key references destTable, otherwise DELETE. Results and
+        /// errors are written back into bp.
         /// </summary>
         public bool BulkTo(SqlConnection sqlCO, SqlDataReader dt, string destTable, SortedList<int, SqlBulkCopyColumnMapping> bcm, ref bool error, bool keepOpen,
 DataWorker bp,

@@ -169,6 +169,16 @@ public class DataWorkerTests
         Assert.False(error);
         Assert.Equal(3, sql.Count("dst", "dbo." + t));
         Assert.Equal(false, sql.Run("dst", "select is_disabled from sys.foreign_keys where name = @n", ("@n", "FK_" + child)));
+
+        // A table that nothing references is truncated: its identity starts again.
+        string seeded = LogFile.Unique("I");
+        sql.Run("dst", $"create table dbo.{seeded} (id int identity(1,1) not null primary key, name nvarchar(50) not null)");
+        sql.Run("dst", $"insert into dbo.{seeded} (name) values (N'a'), (N'b'), (N'c'), (N'd'), (N'e')");
+        dw = new DataWorker("reseed", Co("src"), Co("dst"), new Bulker(log)) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + seeded, Options = Bulker.bBulkOptions.truncatedest };
+        Assert.Equal(3, dw.ExecuteStream(ref error));
+        Assert.False(error);
+        sql.Run("dst", $"insert into dbo.{seeded} (name) values (N'new')");
+        Assert.Equal(4, sql.Run("dst", $"select max(id) from dbo.{seeded}"));
     }
 
     [Fact]

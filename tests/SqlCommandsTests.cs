@@ -105,6 +105,18 @@ public class SqlCommandsTests
         dt.Rows.Add(null, 10);
         Assert.True(sc.BulkTo(Co("dst"), dt, "dbo." + t, map, ref error, keepOpen: false));
         Assert.Equal(new[] { "nine" }, sql.Column("dst", $"select name from dbo.{t}"));
+
+        string amounts = LogFile.Unique("A");
+        sql.Run("dst", $"create table dbo.{amounts} (id int identity(100,1) not null primary key, amount decimal(10,2) not null)");
+        var kept = new DataTable();
+        kept.Columns.Add("id", typeof(int));
+        kept.Columns.Add("amount", typeof(decimal));
+        kept.Rows.Add(7, 1.5m);
+        kept.Rows.Add(8, 2.25m);
+        error = false;
+        Assert.False(sc.BulkTo(Co("dst"), kept, "dbo." + amounts, ref error, keepOpen: false));
+        Assert.Equal(new[] { "7", "8" }, sql.Column("dst", $"select id from dbo.{amounts} order by id"));
+        Assert.Equal(new[] { "1.50", "2.25" }, sql.Column("dst", $"select amount from dbo.{amounts} order by id"));
     }
 
     [Fact]

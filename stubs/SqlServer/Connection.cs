@@ -13,7 +13,7 @@ sealed class Connection
     readonly Engine engine;
     BulkTarget bulk;
 
-    sealed class BulkTarget { public Table Table; public Database Db; public List<int> Ordinals; public bool KeepIdentity; }
+    sealed class BulkTarget { public Table Table; public Database Db; public List<int> Ordinals; }
 
     public Connection(Server server, TcpClient client)
     {
@@ -119,7 +119,7 @@ sealed class Connection
         return w.ToArray();
     }
 
-    static readonly Regex InsertBulk = new(@"^\s*insert\s+bulk\s+(?<table>(\[[^\]]*\]|[^\s(.\[]+)(\s*\.\s*(\[[^\]]*\]|[^\s(.\[]+))*)\s*\((?<cols>.*)\)\s*(with\s*\((?<opts>[^)]*)\))?\s*;?\s*$",
+    static readonly Regex InsertBulk = new(@"^\s*insert\s+bulk\s+(?<table>(\[[^\]]*\]|[^\s(.\[]+)(\s*\.\s*(\[[^\]]*\]|[^\s(.\[]+))*)\s*\((?<cols>(\[([^\]]|\]\])*\]|[^()\[]|\([^()]*\))*)\)\s*(with\s*\((?<opts>[^)]*)\))?\s*;?\s*$",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
     byte[] Request(byte type, byte[] data)
@@ -157,14 +157,14 @@ sealed class Connection
     {
         var (db, table) = engine.ResolveTable(m.Groups["table"].Value);
         var ordinals = new List<int>();
-        foreach (Match c in Regex.Matches(m.Groups["cols"].Value, @"(\[(?<n>([^\]]|\]\])*)\]|(?<n>[^\s\[,]+))\s+[^,]*(,|$)"))
+        foreach (Match c in Regex.Matches(m.Groups["cols"].Value, @"(\[(?<n>([^\]]|\]\])*)\]|(?<n>[^\s\[,]+))\s+([^,(]|\([^)]*\))*(,|$)"))
         {
             string name = c.Groups["n"].Value.Replace("]]", "]");
             int ord = table.Ordinal(name);
             if (ord < 0) throw new SqlError(207, $"Invalid column name '{name}'.");
             ordinals.Add(ord);
         }
-        bulk = new BulkTarget { Db = db, Table = table, Ordinals = ordinals, KeepIdentity = Regex.IsMatch(m.Groups["opts"].Value, "KEEP_IDENTITY", RegexOptions.IgnoreCase) };
+        bulk = new BulkTarget { Db = db, Table = table, Ordinals = ordinals };
     }
 
     void BulkLoad(TdsReader r, Reply reply)
@@ -201,7 +201,8 @@ sealed class Connection
                         object v = types[i].ReadValue(r);
                         if (i < target.Ordinals.Count) { values[target.Ordinals[i]] = v; given[target.Ordinals[i]] = true; }
                     }
-                    engine.InsertRow(target.Db, target.Table, values, given, target.KeepIdentity, checkForeignKeys: false, undo);
+                    // SqlClient lists an identity column only when it keeps the identity values.
+                    engine.InsertRow(target.Db, target.Table, values, given, keepIdentity: true, checkForeignKeys: false, undo);
                     rows++;
                 }
                 else if (token == 0xFD) { r.Pos += 12; }

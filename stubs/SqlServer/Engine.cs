@@ -421,7 +421,7 @@ sealed partial class Engine
     {
         var (db, t) = Table(s.TableName);
         if (ses.FmtOnly) return;
-        var fk = db.ForeignKeys.FirstOrDefault(f => f.Referenced == t && f.Parent != t && !f.Disabled);
+        var fk = db.ForeignKeys.FirstOrDefault(f => f.Referenced == t && f.Parent != t);
         if (fk != null)
             throw new SqlError(4712, $"Cannot truncate table '{t.Schema}.{t.Name}' because it is being referenced by a FOREIGN KEY constraint.");
         var old = t.Rows.ToList();
