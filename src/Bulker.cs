@@ -183,17 +183,17 @@ public class Bulker
                     ELLATECConnection ellatecCO = bp.DestinationConnections[indx];
 
                     ELLATECQuerySchema schema = new ELLATECQuerySchema(bp.Destinations[indx], spLog);
-                    // When destinations are truncated the schema connection is closed after
-                    // loading, otherwise it stays open for the copy.
-                    bool keepOpen = ((bp.Options & Bulker.bBulkOptions.truncatedest) != Bulker.bBulkOptions.truncatedest);
-                    if (schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, keepOpen))
+                    // Identity columns are skipped as DataWorker.Prepare skips them: only when
+                    // BCOptions does not keep identity values.
+                    bool skipIdentity = (bp.BCOptions & SqlBulkCopyOptions.KeepIdentity) != SqlBulkCopyOptions.KeepIdentity;
+                    if (schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, skipIdentity))
                     {
                         // Table sources have no query yet; it is built from the destination schema
                         // and then its own schema is loaded, once per destination.
                         if (bp.SourceType == DataWorker.eSourceType.Table)
                         {
                             bp.SourceSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
-                            bp.LoadSourceSchema(keepOpen);
+                            bp.LoadSourceSchema(skipIdentity);
                         }
 
                         // sequentialNeeded requires SequentialAccess, which forces columns to be
@@ -288,14 +288,14 @@ public class Bulker
                     ELLATECConnection ellatecCO = bp.DestinationConnections[indx];
 
                     ELLATECQuerySchema schema = new ELLATECQuerySchema(bp.Destinations[indx], spLog);
-                    bool keepOpen = ((bp.Options & Bulker.bBulkOptions.truncatedest) != Bulker.bBulkOptions.truncatedest);
+                    bool skipIdentity = (bp.BCOptions & SqlBulkCopyOptions.KeepIdentity) != SqlBulkCopyOptions.KeepIdentity;
                     // The result of LoadSchema is ignored here, unlike in ExecuteStream; the
                     // schema check below decides instead.
-                    schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, keepOpen);
+                    schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, skipIdentity);
                     if (bp.SourceType == DataWorker.eSourceType.Table)
                     {
                         bp.SourceSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
-                        bp.LoadSourceSchema(keepOpen);
+                        bp.LoadSourceSchema(skipIdentity);
                     }
                     if (schema.CheckAsDestinationOff(bp.SourceSchema, out bool sequentialNeeded))
                     {
@@ -390,6 +390,12 @@ public class Bulker
                 {
                     block = "FillData";
                     bp.FillData(sqlDt);
+                    // FillData catches its own errors; a failed fill is handed to the handler
+                    // below.
+                    if (bp.Error == DataWorker.eErrorType.FillDataError)
+                    {
+                        throw new DataException(bp.GetErrormessage());
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -747,16 +753,12 @@ public class Bulker
     {
         this.spLog?.TableErrorToLog(tSrc);
     }
-    /// <summary>
-    /// noSchemaOnly equals truncatedest | alternatefill (0x3), so setting it sets both bits and
-    /// testing either bit also matches it.
-    /// </summary>
     [Flags]
     public enum bBulkOptions : byte
     {
         none = 0x0,
         truncatedest = 0x1,
         alternatefill = 0x2,
-        noSchemaOnly=0x3
+        noSchemaOnly=0x4
     }
 }

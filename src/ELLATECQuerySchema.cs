@@ -342,11 +342,20 @@ namespace IxveVel
                     if (dC.DataType.Contains("char") && sC.DataType.Contains("char"))
                     {
                         // Truncates text that is longer than the destination. For example, a
-                        // varchar(50) source into varchar(20) gives SUBSTRING([c],1,20).
-                        if (dC.ColumnSize < sC.ColumnSize)
+                        // varchar(50) source into varchar(20) gives SUBSTRING([c],1,20). A max
+                        // destination (size -1 in the information schema, int.MaxValue in a
+                        // reader's) takes the text whole.
+                        bool max = dC.ColumnSize < 0 || dC.ColumnSize == int.MaxValue;
+                        if (!max && dC.ColumnSize < sC.ColumnSize)
+                        {
                             skiptext = $"SUBSTRING({skiptext},1,{dC.ColumnSize})";
+                            casttotable = true;
+                        }
                         if (!dC.DataType.Equals(sC.DataType))
-                            skiptext = $"[{dC.ColumnName}]=convert({dC.DataType}({dC.ColumnSize}),{skiptext})";
+                        {
+                            skiptext = $"convert({dC.DataType}({(max ? "max" : dC.ColumnSize.ToString())}),{skiptext})";
+                            casttotable = true;
+                        }
                     }
                     else if (dC.DataType.Contains("int") && sC.DataType.Contains("int"))
                     {
@@ -379,8 +388,8 @@ namespace IxveVel
                     {
                         skiptext = $"convert({dC.DataType}, {skiptext})";
                     }
-                    // When a column is converted, the result is aliased with the destination name
-                    // so bulk copy can match it by name.
+                    // When a column is converted or shortened, the result is aliased with the
+                    // destination name so bulk copy can match it by name.
                     if (convert || casttotable)
                     {
                         skiptext = $"[{dC.ColumnName}]=" + skiptext;

@@ -1420,8 +1420,8 @@ int timeout = -1, bool MarkDown = false)
         {
             string where = "start"; ;
             bool hasAccess = true;
-            // The state is read before sqlCheckExecPerm may be rebound to sp.Connection below.
-            ConnectionState orig = (sqlCheckExecPerm?.Connection ?? sp.Connection)?.State ?? ConnectionState.Closed;
+            // The check runs on sp.Connection, so its state decides whether it is opened and closed.
+            ConnectionState orig = sp.Connection?.State ?? ConnectionState.Closed;
             try
             {
                 if (sqlCheckExecPerm == null)

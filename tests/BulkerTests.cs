@@ -36,6 +36,15 @@ public class BulkerTests
         Assert.True(error);
         Assert.Equal(1, sql.Count("dst2", "dbo." + t));
         Assert.Contains("Error:Query=`few`, records= 3,minRecords=4", bulker.messages.ToString());
+
+        dw.Reset("missing", dw.SourceConnection, new ELLATECConnection(Co("dst")));
+        dw.SourceQuery = "select id, name from dbo.nothere";
+        dw.Destination = "dbo." + t;
+        error = false;
+        Assert.Equal(0, bulker.Execute(dw, ref error));
+        Assert.True(error);
+        Assert.Equal(3, sql.Count("dst", "dbo." + t));
+        Assert.Contains("Error,task=`missing`,Message=Fill Data Error : ", bulker.messages.ToString());
     }
 
     [Fact]

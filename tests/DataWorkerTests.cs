@@ -108,6 +108,13 @@ public class DataWorkerTests
         Assert.Equal(new[] { "name2", "name3" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
         Assert.Equal(new[] { "name2", "name3" }, sql.Column("dst2", $"select name from dbo.{t} order by id"));
         Assert.Contains($"Success: ExecuteStream=`stream`, records=2", bulker.messages.ToString());
+
+        // The default options keep the source's values in an identity column.
+        string ids = LogFile.Unique("I");
+        sql.Run("dst", $"create table dbo.{ids} (id int identity(1,1) not null primary key, name nvarchar(50) not null)");
+        dw = new DataWorker("identity", Co("src"), Co("dst"), bulker) { SourceQuery = $"select id + 10 as id, name from dbo.{t}", Destination = "dbo." + ids };
+        Assert.Equal(3, dw.ExecuteStream(ref error));
+        Assert.Equal(new[] { "11", "12", "13" }, sql.Column("dst", $"select id from dbo.{ids} order by id"));
     }
 
     [Fact]
@@ -126,6 +133,13 @@ public class DataWorkerTests
         Assert.Equal(1, dw.ExecuteStream(ref error));
         Assert.False(error);
         Assert.Equal(new[] { "name1" }, sql.Column("dst", $"select name from dbo.{t}"));
+
+        // Its schema is read without running it, whatever the options.
+        sql.Run("src", $"create table dbo.{t}_audit (at int null)");
+        sql.Run("src", $"create procedure dbo.{t}_audited as insert into dbo.{t}_audit (at) values (1); select id, name from dbo.{t}");
+        dw = new DataWorker("audited", Co("src"), Co("dst"), bulker) { SourceStoredProcedure = $"dbo.{t}_audited", Destination = "dbo." + t, Options = Bulker.bBulkOptions.truncatedest };
+        Assert.Equal(3, dw.ExecuteStream(ref error));
+        Assert.Equal(1, sql.Count("src", $"dbo.{t}_audit"));
     }
 
     [Fact]
@@ -194,6 +208,15 @@ public class DataWorkerTests
         Assert.False(error);
         Assert.Equal(new[] { "1 Bob 1", "2 Alexa 0", "3  0" },
             sql.Column("dst", $"select convert(varchar(5), id) + ' ' + isnull(name, '') + ' ' + convert(varchar(1), flag) from dbo.{s} order by id"));
+
+        string n = LogFile.Unique("N");
+        sql.Run("src", $"create table dbo.{n} (id int not null, note nvarchar(30) null, memo varchar(20) null)");
+        sql.Run("src", $"insert into dbo.{n} (id, note, memo) values (1, N'a note longer than ten', 'memo')");
+        sql.Run("dst", $"create table dbo.{n} (id int not null primary key, note nvarchar(10) null, memo nvarchar(max) null)");
+        dw = new DataWorker("text", Co("src"), Co("dst"), new Bulker(log)) { SourceTable = "dbo." + n, Destination = "dbo." + n };
+        Assert.Equal(1, dw.ExecuteStream(ref error));
+        Assert.False(error);
+        Assert.Equal(new[] { "a note lon memo" }, sql.Column("dst", $"select note + ' ' + memo from dbo.{n}"));
     }
 
     [Fact]

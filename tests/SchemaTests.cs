@@ -46,6 +46,19 @@ public class SchemaTests
         sql.Run("dst", $"create table dbo.{heap} (id int null)");
         Assert.Equal("", new ELLATECQuerySchema("x", log).LoadDestinationOrder(dst, "dbo." + heap));
 
+        // A shortened text keeps its name; a max destination takes the text whole.
+        string ts = LogFile.Unique("S"), td = LogFile.Unique("D");
+        sql.Run("src", $"create table dbo.{ts} (note nvarchar(30) null, memo varchar(20) null, whole nvarchar(20) null)");
+        sql.Run("dst", $"create table dbo.{td} (note nvarchar(10) null, memo nvarchar(max) null, whole nvarchar(max) null)");
+        var texts = new ELLATECQuerySchema("dbo." + ts, log);
+        texts.LoadSchema(src, false);
+        var textDest = new ELLATECQuerySchema("dbo." + td, log);
+        textDest.LoadSchema(dst, false);
+        var textWorker = new DataWorker("texts", src, dst, new Bulker(log)) { SourceTable = "dbo." + ts };
+        Assert.False(texts.MakeTableQuery(textWorker, textDest, dst, "dbo." + td));
+        Assert.Equal($"SELECT [note]=SUBSTRING([note],1,10),[memo]=convert(nvarchar(max),[memo]),[whole] FROM [dbo].[{ts}] ;", textWorker.SourceSqlCommand.CommandText);
+        textWorker.SourceSqlCommand.ExecuteReader().Close();
+
         dest.ShowColumns();
         log.CloseSplunkLog();
         Assert.Contains(LogFile.Lines(proc), l => l.Contains("module=\"ShowColumns\"") && l.Contains("result=\"name varchar(5)\""));

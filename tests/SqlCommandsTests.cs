@@ -182,6 +182,9 @@ public class SqlCommandsTests
         Assert.True(sc.CheckExecutePermissions(known));
         Assert.True(sc.CheckExecutePermissions(new[] { known }));
         Assert.False(sc.CheckExecutePermissions(new[] { known, unknown }));
+        using var open = sql.Open("src");
+        Assert.True(sc.CheckExecutePermissions(new SqlCommand($"dbo.{t}_p", open) { CommandType = CommandType.StoredProcedure }));
+        Assert.False(sc.CheckExecutePermissions(unknown));
         Assert.False(error);
         Assert.Contains("Success:Permissions", sc.messages.ToString());
     }

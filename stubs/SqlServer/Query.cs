@@ -422,6 +422,7 @@ sealed partial class Engine
                 var s = SqlType.ToText(Arg(0));
                 if (s == null) return null;
                 int start = Convert.ToInt32(Arg(1)), len = Convert.ToInt32(Arg(2));
+                if (len < 0) throw new SqlError(537, "Invalid length parameter passed to the LEFT or SUBSTRING function.");
                 int from = Math.Max(1, start), to = Math.Min(s.Length + 1, start + len);
                 return to <= from ? "" : s.Substring(from - 1, to - from);
             }

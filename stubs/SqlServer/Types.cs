@@ -79,6 +79,8 @@ sealed class SqlType
         switch (name)
         {
             case "char": case "varchar": case "nchar": case "nvarchar": case "binary": case "varbinary":
+                int limit = name is "nchar" or "nvarchar" ? 4000 : 8000;
+                if (a0 > limit) throw new SqlError(131, $"The size ({a0}) given to the type '{name}' exceeds the maximum allowed for any data type ({limit}).");
                 return new SqlType(name, args.Count > 0 ? a0 : (name is "varchar" or "nvarchar" or "varbinary") && args.Count == 0 ? 30 : 1);
             case "decimal": case "numeric":
                 return new SqlType(name, 0, (byte)(args.Count > 0 ? a0 : 18), (byte)(args.Count > 1 ? int.Parse(args[1]) : 0));
