@@ -414,6 +414,9 @@ namespace IxveVel
                                 // soms probeert hij het te snel opnieuw...
                                 // eventueel nog eens proberen na 500ms.
                                 Thread.Sleep(500);
+                                // The pool answers with the first try's error for a while;
+                                // clearing it lets the second try reach the server.
+                                SqlConnection.ClearPool(Connection);
                                 try
                                 {
                                     if (Connection.State != System.Data.ConnectionState.Open)

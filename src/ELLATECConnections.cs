@@ -116,23 +116,20 @@ namespace IxveVel
                 ConnectionsCollection[ix] = c;
             return c;
         }
-        /// <summary>
-        /// MaxIDX stays -1 although key 0 is used, so a later Create with a negative index picks 0
-        /// and Add throws on the duplicate.
-        /// </summary>
         public ELLATECConnections(eWellKnownConnections wek, string applicationName = null, bool readOnly = false,
             bool DoOpen = false, CLog spl = null) : this(1, spl)
         {
 
             ELLATECConnection c = new ELLATECConnection(wek, applicationName, readOnly, DoOpen, spl);
             ConnectionsCollection[0] = c;
+            MaxIDX = 0;
 
         }
 
         /// <summary>
         /// wek.Length is read for the base call before the null check, so a null array throws
         /// there. Entries for none or other leave gaps at their index, while wk keeps every
-        /// position. MaxIDX is not updated.
+        /// position.
         /// </summary>
         public ELLATECConnections(eWellKnownConnections[] wek, string applicationName = null, bool readOnly = false,
             bool DoOpen = false, CLog spl = null) : this(wek.Length, spl)
@@ -148,6 +145,7 @@ namespace IxveVel
                         ConnectionsCollection.Remove(u);
                     wk[u] = wek[u];
                 }
+                MaxIDX = wek.Length - 1;
 
             }
             else
@@ -212,9 +210,8 @@ namespace IxveVel
         }
 
         /// <summary>
-        /// Open and Close report failure through return values, not exceptions, so this mostly
-        /// records success. isReachable is reset to true afterwards, which also clears a flag Open
-        /// just set.
+        /// isReachable is reset to true before each Open, so every entry is tried again. A failed
+        /// Open fails the check: it is logged and isReachable is set to false.
         /// </summary>
         public bool CheckCollection()
         {
@@ -229,10 +226,11 @@ namespace IxveVel
                     // failed check.
                     s = "Checking connection" + item.Value.Connection.DataSource;
                     _defaultSplLog?.KvAdd(CLog.skeys.sqlConnection, item.Value.Connection);
-                    item.Value.Open();
+                    item.Value.isReachable = true;
+                    if (!item.Value.Open())
+                        throw new DataException("Open failed");
                     item.Value.Close();
                     _defaultSplLog?.WriteSplunkLog("ELLATECConnections.CheckCollection", s);
-                    item.Value.isReachable = true;
                 }
                 catch (Exception ex)
                 {
@@ -317,7 +315,7 @@ namespace IxveVel
             foreach (var item in (eWellKnownConnections[])Enum.GetValues(typeof(eWellKnownConnections)))
             {
                 if (item != eWellKnownConnections.none) {
-                    var c = new ELLATECConnection(item, "test", true);
+                    var c = new ELLATECConnection(item, "test", true, false, _defaultSplLog);
                     try
                     {
                         _defaultSplLog?.KvClear(true);

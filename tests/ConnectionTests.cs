@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using IxveVel;
 using Xunit;
 
@@ -97,6 +100,27 @@ public class ConnectionTests
     }
 
     [Fact]
+    public void SecondTryReachesAServerThatFailedTheFirst()
+    {
+        // The first connection is dropped, the next one is passed on to the stand-in.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            listener.AcceptTcpClient().Close();
+            var client = listener.AcceptTcpClient().GetStream();
+            var server = new TcpClient("127.0.0.1", sql.Port).GetStream();
+            client.CopyToAsync(server);
+            server.CopyToAsync(client);
+        });
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var co = new ELLATECConnection($"Data Source=127.0.0.1,{port};Initial Catalog=src;User ID=tester;Password=secret;Encrypt=false");
+        Assert.True(co.Open());
+        Assert.True(co.isReachable);
+        listener.Stop();
+    }
+
+    [Fact]
     public void ConnectionsAreKeptByKeyAndChecked()
     {
         var cons = new ELLATECConnections("app", spl: new CLog(LogFile.Unique("ecos")));
@@ -120,6 +144,13 @@ public class ConnectionTests
         Assert.False(cons.CheckCollection());
         Assert.True(cons[0].isReachable);
         Assert.False(cons[2].isReachable);
+
+        cons.Set(2, new SqlConnection(StandIn.Unreachable()));
+        Assert.False(cons.CheckCollection());
+        Assert.False(cons[2].isReachable);
+
+        Assert.Equal(1, new ELLATECConnections(eWellKnownConnections.crm).Create(-1, sql.ConnectionString("src")).RequestedIndex);
+        Assert.Equal(2, new ELLATECConnections(new[] { eWellKnownConnections.crm, eWellKnownConnections.sap }).Create(-1, sql.ConnectionString("src")).RequestedIndex);
     }
 
     [Fact]
