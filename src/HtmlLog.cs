@@ -53,8 +53,7 @@ namespace IxveVel
         }
 
         /// <summary>
-        /// Gray heading markup is produced even in plain-text mode, where startSection still writes
-        /// it.
+        /// Gray heading markup for the HTML mode; in plain-text mode startSection writes the name.
         /// </summary>
         public static string section(string name)
         {
@@ -63,16 +62,16 @@ namespace IxveVel
 
         public void startSection(string name)
         {
-            lMessages?.AppendLine(section(name));
+            lMessages?.AppendLine(isHTML ? section(name) : name);
         }
         /// <summary>
-        /// In HTML mode this appends the closing tags and rewrites newlines into the builder
-        /// itself, so a second call adds another closing pair and doubles the break tags.
+        /// In HTML mode the result gets the closing tags and a break tag at every newline; the
+        /// builder itself is left as it is.
         /// </summary>
         public override string ToString()
         {
             return (lMessages != null) ?
-                (isHTML) ? lMessages.Append("</body></html>").Replace("\n", "<br />\n").ToString() : lMessages.ToString()
+                (isHTML) ? (lMessages + "</body></html>").Replace("\n", "<br />\n") : lMessages.ToString()
                     : null;
         }
 

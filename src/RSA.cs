@@ -52,6 +52,7 @@ namespace IxveVel
             }
             catch (Exception e)
             {
+                hasError = true;
                 errormessage = e.Message;
                 _spl?.WriteException("RSA.RSAKeyLoad", ex: e);
             }

@@ -104,9 +104,8 @@ public static class SQLHelper
 
                 if (!forLog)
                 {
-                    // ParameterName may already carry a leading @, which would then print as
-                    // @@name.
-                    converted.Append($" @{clPara.Trim()}={clParaValue}"); // Formatierung des Parameters
+                    // ParameterName may already carry a leading @; it prints once.
+                    converted.Append($" @{clPara.Trim().TrimStart('@')}={clParaValue}"); // Formatierung des Parameters
                 }
                 else
                 {

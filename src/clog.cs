@@ -776,10 +776,10 @@ namespace IxveVel
 
             if (mailMessage != null)
             {
-                KvAdd(skeys.emailFrom, mailMessage.From.Address);
-                KvAdd(skeys.emailTo, mailMessage.To);
-                KvAdd(skeys.emailCC, mailMessage.CC);
-                KvAdd(skeys.emailSubject, mailMessage.Subject);
+                KvAdd(skeys.emailFrom, mailMessage.From.Address, persistent);
+                KvAdd(skeys.emailTo, mailMessage.To, persistent);
+                KvAdd(skeys.emailCC, mailMessage.CC, persistent);
+                KvAdd(skeys.emailSubject, mailMessage.Subject, persistent);
                 if (smtpClient != null)
                 {
                     KvAdd(smtpClient);
@@ -793,11 +793,11 @@ namespace IxveVel
                 // Any earlier ColumnName keys are removed first, so the line lists only the
                 // columns of this table, one key per column.
                 KvClear(skeys.ColumnName);
-                KvAdd(skeys.TableName, dt.TableName);
-                KvAdd(skeys.RowCount, dt.Rows.Count);
+                KvAdd(skeys.TableName, dt.TableName, persistent);
+                KvAdd(skeys.RowCount, dt.Rows.Count, persistent);
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    KvAdd(skeys.ColumnName, dt.Columns[i].ColumnName);
+                    KvAdd(skeys.ColumnName, dt.Columns[i].ColumnName, persistent);
                 }
             }
         }
@@ -1523,8 +1523,7 @@ namespace IxveVel
                     }
 
                     // Keys added without persistent are one-shot: they are removed after every
-                    // written line, whether or not the line passed the severity filter... only
-                    // when a writer exists, since this sits inside the splunkLog check.
+                    // written line, and below for a line that the severity filter drops.
                     this.KvClear(false);  // only show persistent values
                     splunkLog.WriteLine();
                     // Flushing after each line means a crash loses at most the line that was being
@@ -1535,6 +1534,10 @@ namespace IxveVel
                 {
                     CheckFlush();
                 }
+            }
+            else
+            {
+                this.KvClear(false);
             }
         }
 
@@ -1654,20 +1657,20 @@ namespace IxveVel
                     {
                         iLine = se.LineNumber;
                         sev = CLog.iseverity.debug;
-                        messages?.AppendLine($"SQL:{InfoTag}={e.Message},Line={iLine}");
+                        messages?.AppendLine($"SQL:{InfoTag}={se.Message},Line={iLine}");
                     }
                     else
                     {
                         if (se.Number != 8153)
                         {
                             sev = CLog.iseverity.err;
-                            messages?.AppendLine($"SQL:{InfoTag}={e.Message},Error={se.Number},line={se.LineNumber}");
+                            messages?.AppendLine($"SQL:{InfoTag}={se.Message},Error={se.Number},line={se.LineNumber}");
                         }
                     }
 
                     if (se.Number != 8153)
                     {
-                        this.WriteSplunkLog(null, "sqlinfo", sev, e.Message);
+                        this.WriteSplunkLog(null, "sqlinfo", sev, se.Message);
                     }
                     this.KvClear(true);
                 }

@@ -132,10 +132,11 @@ public class AliasTests
         cmd.Parameters.Add("b", SqlDbType.Bit).Value = true;
         cmd.Parameters.Add("i", SqlDbType.Int).Value = 42;
         cmd.Parameters.Add("n", SqlDbType.Int).Value = DBNull.Value;
+        cmd.Parameters.Add("@q", SqlDbType.Int).Value = 5;
 
-        Assert.Equal("exec dbo.p @s='o'k' @g='0F8FAD5B-D9CB-469F-A165-70867728950E' @d='2026-03-11 12:30:45' @b=1 @i=42 @n=NULL" + Environment.NewLine,
+        Assert.Equal("exec dbo.p @s='o'k' @g='0F8FAD5B-D9CB-469F-A165-70867728950E' @d='2026-03-11 12:30:45' @b=1 @i=42 @n=NULL @q=5" + Environment.NewLine,
             SQLHelper.DumpStoredProcedureCall(cmd));
-        Assert.Equal("\"sp\"=\"dbo.p\" \"s\"=\"'o'k'\" \"g\"=\"'0F8FAD5B-D9CB-469F-A165-70867728950E'\" \"d\"=\"'2026-03-11 12:30:45'\" \"b\"=\"1\" \"i\"=\"42\" \"n\"=\"NULL\"" + Environment.NewLine,
+        Assert.Equal("\"sp\"=\"dbo.p\" \"s\"=\"'o'k'\" \"g\"=\"'0F8FAD5B-D9CB-469F-A165-70867728950E'\" \"d\"=\"'2026-03-11 12:30:45'\" \"b\"=\"1\" \"i\"=\"42\" \"n\"=\"NULL\" \"@q\"=\"5\"" + Environment.NewLine,
             SQLHelper.DumpStoredProcedureCall(cmd, forLog: true));
         Assert.Null(SQLHelper.DumpStoredProcedureCall(new SqlCommand("select 1")));
     }

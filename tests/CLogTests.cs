@@ -30,11 +30,11 @@ public class CLogTests
         log.KvAdd(CLog.skeys.IPSourceEndPoint, new IPEndPoint(IPAddress.Loopback, 8080));
         var mail = new MailMessage("from@x.org", "to@x.org", "subj", "body");
         mail.To.Add("two@x.org");
-        log.KvAdd(mail);
+        log.KvAdd(mail, persistent: true);
         var dt = new DataTable("T1");
         dt.Columns.Add("c1");
         dt.Rows.Add("v");
-        log.KvAdd(dt);
+        log.KvAdd(dt, persistent: true);
         log.KvAdd(CLog.skeys.Certificate, new X509Certificate2(Convert.FromBase64String(CertBase64)));
         log.KvAddOption("/opt", null);
         log.KvAddMailLang(5);
@@ -43,11 +43,13 @@ public class CLogTests
         log.StartTimer("sw");
         log.WriteSplunkLog("mod", "step1");
         log.WriteSplunkLog("mod", "step2", CLog.iseverity.warning, "second");
+        log.KvAdd(CLog.skeys.Custom04, "fordebug");
         log.WriteSplunkLog("mod", "dropped", CLog.iseverity.debug);
+        log.WriteSplunkLog("mod", "step3");
         log.CloseSplunkLog();
 
         string[] lines = LogFile.Lines(proc);
-        Assert.Equal(4, lines.Length);
+        Assert.Equal(5, lines.Length);
         Assert.Contains("module=\"Start\"", lines[0]);
         Assert.Contains("process=\"" + proc + "\"", lines[0]);
         string first = lines[1];
@@ -73,7 +75,10 @@ public class CLogTests
         Assert.Contains("name=\"a \\\"quoted\\\" value\"", second);
         Assert.DoesNotContain("itemCount", second);
         Assert.DoesNotContain("StopWatch", second);
-        Assert.Contains("module=\"Close\"", lines[3]);
+        Assert.Contains("emailSubject=\"subj\"", second);
+        Assert.Contains("TableName=\"T1\"", second);
+        Assert.DoesNotContain("fordebug", lines[3]);
+        Assert.Contains("module=\"Close\"", lines[4]);
         Assert.DoesNotContain("dropped", string.Join("\n", lines));
     }
 

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using IxveVel;
 using Xunit;
@@ -51,10 +52,19 @@ public class ConnectionTests
             c.Open();
             new SqlCommand("print 'from CLog'", c).ExecuteNonQuery();
         }
+        var messages = new StringBuilder();
+        using (var c = new SqlConnection(sql.ConnectionString("src")))
+        {
+            c.InfoMessage += (sender, e) => log.Connection_InfoMessageLog(e, ref messages);
+            c.Open();
+            new SqlCommand("print 'first'; print 'second'", c).ExecuteNonQuery();
+        }
         log.CloseSplunkLog();
         string[] lines = LogFile.Lines(proc);
         Assert.Contains(lines, l => l.Contains("severity=\"debug\"") && l.Contains("module=\"Connection_InfoMessageLog\"") && l.Contains("result=\"from the extension\""));
         Assert.Contains(lines, l => l.Contains("result=\"from CLog\""));
+        Assert.Contains(lines, l => l.Contains("modulestep=\"sqlinfo\" result=\"second\""));
+        Assert.Matches("^SQL:Info=first,Line=\\d+\r?\nSQL:Info=second,Line=\\d+\r?\n$", messages.ToString());
     }
 
     [Fact]

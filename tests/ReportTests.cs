@@ -25,6 +25,7 @@ public class ReportTests
         Assert.Contains("<span style='background-color:orange;color:black;'>Warning</span>: two", html);
         Assert.Contains("<span style='background-color:yellow;color:red;'>Error</span>: `three`", html);
         Assert.EndsWith("</body></html>", html);
+        Assert.Equal(html, report.ToString());
     }
 
     [Fact]
@@ -32,11 +33,13 @@ public class ReportTests
     {
         var report = new htmlLog(false, null);
         report.AddHeader("prog");
+        report.startSection("Load");
         report.lMessages.AppendLine($"{report.SuccessOrError(false)}|{report.strWarning}|{report.SuccessOrError(true)}");
         string text = report.ToString();
         Assert.Matches($"^Start,tm=\\d{{4}}-\\d\\d-\\d\\dT\\d\\d:\\d\\d,Program=prog,Computer={Environment.MachineName},User=", text);
         Assert.Contains("Success|Warning|Error", text);
-        Assert.DoesNotContain("<", text.Replace("<h2>", ""));
+        Assert.Contains(Environment.NewLine + "Load" + Environment.NewLine, text);
+        Assert.DoesNotContain("<", text);
 
         var none = new htmlLog(true, new StringBuilder("kept"), AppendToMessages: false);
         none.AddHeader("prog");

@@ -16,6 +16,7 @@ public class RsaTests
         {
             var missing = new IxveVel.RSA(name, false);
             Assert.False(string.IsNullOrEmpty(missing.errormessage));
+            Assert.True(missing.hasError);
 
             new IxveVel.RSA(name, false).RSAKeyLoadOrCreate(name, false, folder);
             Assert.Contains("<RSAKeyValue>", File.ReadAllText(Path.Combine(folder, name + ".xml")));
