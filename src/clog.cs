@@ -40,6 +40,7 @@ namespace IxveVel
             KeyValues = new List<KeyValuePair<skeys, cKeyValue>>();
             CurrentMachine= Environment.MachineName;
             CurrentUser= Environment.UserName;
+            splunkLog?.Dispose();
             splunkLog = null;
             LogToDiagnostics = false;
             _Stopwatch = new Stopwatch();
@@ -177,6 +178,7 @@ namespace IxveVel
 
         private DateTime LogOpened = DateTime.MinValue;
         private bool _flushing = false;
+        private bool _hourly = false;
         private Stopwatch _Stopwatch;
         private String _StopWatchName;
         public enum skeys
@@ -810,7 +812,7 @@ namespace IxveVel
                 // integrated-security flag are logged.
                 sCoBuilder.Password = "***";
             }
-            KeyValues.Add(new KeyValuePair<skeys, cKeyValue>(skeys.sqlConnection, new cKeyValue(sCoBuilder.DataSource, persistent)));
+            KeyValues.Add(new KeyValuePair<skeys, cKeyValue>(k, new cKeyValue(sCoBuilder.DataSource, persistent)));
             KeyValues.Add(new KeyValuePair<skeys, cKeyValue>(skeys.sqlDatabase, new cKeyValue(sCoBuilder.InitialCatalog, persistent)));
             KeyValues.Add(new KeyValuePair<skeys, cKeyValue>(skeys.sqlIntegratedSecurity, new cKeyValue(sCoBuilder.IntegratedSecurity.ToString(), persistent)));
 
@@ -1153,14 +1155,8 @@ namespace IxveVel
                 if (KeyValues != null)
                 {
                     KeyValuePair<skeys, cKeyValue> kp = new KeyValuePair<skeys, cKeyValue>(k, new cKeyValue(val, persistent));
-                    // Find returns a default pair when nothing matches, and that pair's key is the
-                    // first enum member, sqlFrom. The Key == k test therefore removes only a real
-                    // match, and at most one earlier entry is removed.
-                    KeyValuePair<skeys, cKeyValue> kFind = KeyValues.Find(x => x.Key == kp.Key);
-                    if (kFind.Key == k)
-                    {
-                        KeyValues.Remove(kFind);
-                    }
+                    // Every earlier entry of the key is removed.
+                    KeyValues.RemoveAll(x => x.Key == k);
                     KeyValues.Add(kp);
 
                 }
@@ -1178,9 +1174,8 @@ namespace IxveVel
             }
             else
             {
-                // Null values replace the key with the text "null". The persistent argument is not
-                // passed through on this path, so the replacement is always one-shot.
-                KvSet(k, CLog.nullstr);
+                // Null values replace the key with the text "null".
+                KvSet(k, CLog.nullstr, persistent);
             }
         }
         public void KvSet(skeys k, TimeSpan? val, bool persistent = false)
@@ -1191,7 +1186,7 @@ namespace IxveVel
             }
             else
             {
-                KvSet(k, CLog.nullstr);
+                KvSet(k, CLog.nullstr, persistent);
             }
         }
         public void KvSet(skeys k, IPAddress val, bool persistent = false)
@@ -1202,7 +1197,7 @@ namespace IxveVel
             }
             else
             {
-                KvSet(k, CLog.nullstr);
+                KvSet(k, CLog.nullstr, persistent);
             }
         }
         public void KvSet(skeys k, SqlConnection val, bool persistent = false)
@@ -1213,7 +1208,7 @@ namespace IxveVel
             }
             else
             {
-                KvSet(k, CLog.nullstr);
+                KvSet(k, CLog.nullstr, persistent);
             }
         }
 
@@ -1275,9 +1270,9 @@ namespace IxveVel
         {
 
             splunkSeverity = iseverity.info;
-            // splunkLog is static, so it is shared by every CLog instance in the process. Setting
-            // it to null here drops the reference to any writer still open without closing it, and
-            // the next step creates a new one.
+            // splunkLog is static, so it is shared by every CLog instance in the process. Any writer
+            // still open is closed here, and the next step creates a new one.
+            splunkLog?.Dispose();
             splunkLog = null;
 
             if (!string.IsNullOrEmpty(procname))
@@ -1288,6 +1283,7 @@ namespace IxveVel
             {
                 processName = "TBD";
             }
+            _hourly = hourly;
             string logFileName = this.NewLogFile(hourly);
 
             // A null writer means no folder could be opened. In that case no guid, Start line or
@@ -1391,7 +1387,7 @@ namespace IxveVel
                 // Reopening writes a fresh Start line and clears the key list. Because _flushing
                 // is set just above and only OpenSplunkLog resets it, the flag is false again once
                 // this returns.
-                OpenSplunkLog(processName);  // keep StartValues
+                OpenSplunkLog(processName, true, false, _hourly);  // keep StartValues
             }
         }
 
@@ -1496,8 +1492,8 @@ namespace IxveVel
                     if (lKeyValues == null)
                     {
                         // When no list is passed in, the instance key list is written. A
-                        // caller-supplied list, as used by WriteSplunkLogM, replaces the instance
-                        // keys for this line, but the instance keys are still pruned below.
+                        // caller-supplied list replaces the instance keys for this line, but the
+                        // instance keys are still pruned below.
                         lKeyValues = KeyValues;
                     }
                     if (lKeyValues != null)
@@ -1548,11 +1544,10 @@ namespace IxveVel
             [CallerMemberName] string CallerMemberName = "", [CallerFilePath] string sourceFilePath = "",
         [CallerLineNumber] int sourceLineNumber = 0)
         {
-            List<KeyValuePair<skeys, cKeyValue>> localkv = new List<KeyValuePair<skeys, cKeyValue>>();
-            // These keys go only to this one line and are not added to the instance list.
-            localkv.Add(new KeyValuePair<skeys, cKeyValue>(skeys.sourceFilePath, new cKeyValue(sourceFilePath)));
-            localkv.Add(new KeyValuePair<skeys, cKeyValue>(skeys.sourceLineNumber, new cKeyValue(sourceLineNumber)));
-            WriteSplunkLog(CallerMemberName, step, sev, lresultMessage, localkv);
+            // These keys are one-shot: they go to this one line, with the caller's keys.
+            KvAdd(skeys.sourceFilePath, sourceFilePath);
+            KvAdd(skeys.sourceLineNumber, sourceLineNumber.ToString());
+            WriteSplunkLog(CallerMemberName, step, sev, lresultMessage);
         }
 
         public void Connection_InfoMessageLog(OleDbInfoMessageEventArgs e)
@@ -1563,33 +1558,29 @@ namespace IxveVel
                 if (e != null)
                 {
                     // KvClear(true) at the start and end of each error clears all keys, including
-                    // persistent ones, so each info message is logged with only its own Error and
-                    // Line keys.
-                    foreach (SqlError se in e.Errors)
+                    // persistent ones, so each info message is logged with only its own Error key;
+                    // an OleDbError has no line number.
+                    foreach (OleDbError se in e.Errors)
                     {
                         this.KvClear(true);
                         // Message 8153 is excluded: it gets no Error key, does not change sev and
                         // writes no line. Number 0 is logged at debug and any other number at err.
-                        if (se.Number > 0 && se.Number != 8153)
+                        if (se.NativeError > 0 && se.NativeError != 8153)
                         {
-                            this.KvAdd(skeys.Error, se.Number.ToString());
+                            this.KvAdd(skeys.Error, se.NativeError.ToString());
                         }
-                        if (se.LineNumber > 0)
-                        {
-                            this.KvAdd(skeys.Line, se.LineNumber.ToString());
-                        }
-                        if (se.Number == 0)
+                        if (se.NativeError == 0)
                         {
                             sev = CLog.iseverity.debug;
                         }
-                        else if (se.Number != 8153)
+                        else if (se.NativeError != 8153)
                         {
                             sev = CLog.iseverity.err;
                         }
 
-                        if (se.Number != 8153)
+                        if (se.NativeError != 8153)
                         {
-                            this.WriteSplunkLog(null, "sqlinfo", sev, e.Message);
+                            this.WriteSplunkLog(null, "sqlinfo", sev, se.Message);
                         }
                         this.KvClear(true);
                     }

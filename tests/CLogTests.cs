@@ -38,8 +38,11 @@ public class CLogTests
         log.KvAdd(CLog.skeys.Certificate, new X509Certificate2(Convert.FromBase64String(CertBase64)));
         log.KvAddOption("/opt", null);
         log.KvAddMailLang(5);
-        log.KvSet(CLog.skeys.Index, 1);
+        log.KvAdd(CLog.skeys.Index, "0");
+        log.KvAdd(CLog.skeys.Index, "1");
         log.KvSet(CLog.skeys.Index, 2);
+        log.KvSet(CLog.skeys.Retried, (int?)null, true);
+        log.KvAdd(CLog.skeys.sqlFrom, new System.Data.SqlClient.SqlConnection("Server=srvfrom;Database=db1;User ID=u;Password=p"));
         log.StartTimer("sw");
         log.WriteSplunkLog("mod", "step1");
         log.WriteSplunkLog("mod", "step2", CLog.iseverity.warning, "second");
@@ -68,6 +71,9 @@ public class CLogTests
         Assert.Contains("MailLang=\"nl;en;\"", first);
         Assert.Contains("Index=\"2\"", first);
         Assert.DoesNotContain("Index=\"1\"", first);
+        Assert.DoesNotContain("Index=\"0\"", first);
+        Assert.Contains("sqlFrom=\"srvfrom\" sqlDatabase=\"db1\"", first);
+        Assert.DoesNotContain("sqlConnection", first);
         Assert.Matches("StopWatchName=\"sw\" StopWatch=\"\\d+ ms\"", first);
         string second = lines[2];
         Assert.Contains("severity=\"warning\"", second);
@@ -77,6 +83,7 @@ public class CLogTests
         Assert.DoesNotContain("StopWatch", second);
         Assert.Contains("emailSubject=\"subj\"", second);
         Assert.Contains("TableName=\"T1\"", second);
+        Assert.Contains("Retried=\"null\"", second);
         Assert.DoesNotContain("fordebug", lines[3]);
         Assert.Contains("module=\"Close\"", lines[4]);
         Assert.DoesNotContain("dropped", string.Join("\n", lines));
@@ -116,6 +123,7 @@ public class CLogTests
         var unobserved = new System.Threading.Tasks.UnobservedTaskExceptionEventArgs(new AggregateException(new Exception("a"), new AggregateException(new Exception("b"))));
         log.WriteException("tasks", "t", unobserved);
         Assert.True(unobserved.Observed);
+        log.KvAdd(CLog.skeys.Custom02, "callerkey");
         log.WriteSplunkLogM("mstep");
         log.syslog(0, 3, "sysmsg");
         var dt = new DataTable("TE");
@@ -138,7 +146,7 @@ public class CLogTests
         Assert.Contains(lines, l => l.Contains("module=\"ErrorsAndMessagesAreWrittenWithTheirSeverity\" modulestep=\"short\""));
         Assert.Contains(lines, l => l.Contains("severity=\"emerg\"") && l.Contains("module=\"unhandled\"") && l.Contains("result=\"boom\""));
         Assert.Contains(lines, l => l.Contains("module=\"tasks\"") && l.Contains("result=\"Unobserved Task Error:a;b;\""));
-        Assert.Contains(lines, l => l.Contains("modulestep=\"mstep\"") && l.Contains("sourceFilePath=") && l.Contains("CLogTests.cs"));
+        Assert.Contains(lines, l => l.Contains("modulestep=\"mstep\"") && l.Contains("Custom02=\"callerkey\"") && l.Contains("sourceFilePath=") && l.Contains("CLogTests.cs"));
         Assert.Contains(lines, l => l.Contains("severity=\"err\"") && l.Contains("result=\"sysmsg\"") && l.Contains("PRI=\"14\""));
         Assert.Contains(lines, l => l.Contains("result=\"Table Error\"") && l.Contains("sqlTableName=\"TE\"") && l.Contains("sqlColumnNames=\"Names:a;\""));
         Assert.Contains(lines, l => l.Contains("sqlColumnValues=\"Row=1,Values:bad;\"") && l.Contains("sqlRowNumber=\"1\"") && l.Contains("sqlRowError=\"row broke\""));
@@ -150,10 +158,13 @@ public class CLogTests
     public void FlushAndRolloverStartANewLog()
     {
         string proc = LogFile.Unique("clogroll");
-        var log = new CLog(proc);
+        var log = new CLog(proc, hourlyLog: true);
         Assert.False(log.CheckFlush());
         log.FlushSplunkLog();
         log.WriteSplunkLog("after", "flush");
+        // A second open of the same hourly file closes the shared writer first.
+        log = new CLog(proc, hourlyLog: true);
+        log.OpenSplunkLog(proc, hourly: true);
         // A log opened on an earlier day rolls over at the next line that asks for it.
         typeof(CLog).GetField("LogOpened", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             .SetValue(log, DateTime.Today.AddDays(-1));
@@ -161,6 +172,9 @@ public class CLogTests
         log.CloseSplunkLog();
 
         string[] modules = LogFile.Lines(proc).Select(l => Regex.Match(l, "module=\"([^\"]*)\"").Groups[1].Value).ToArray();
-        Assert.Equal(new[] { "Start", "Close", "Start", "after", "mod", "Close", "Start", "Close" }, modules);
+        Assert.Equal(new[] { "Start", "Close", "Start", "after", "Start", "Start", "mod", "Close", "Start", "Close" }, modules);
+        // Every rollover keeps the hourly file name.
+        Assert.All(System.IO.Directory.GetFiles(System.IO.Path.GetTempPath(), proc + "*.csv"),
+            f => Assert.Equal(proc.Length + 10, System.IO.Path.GetFileNameWithoutExtension(f).Length));
     }
 }
