@@ -66,13 +66,10 @@ namespace IxveVel
             }
         }
 
-        /// <summary>
-        /// MaxIDX is not reset, so Create with a negative index keeps counting on from the old
-        /// highest key.
-        /// </summary>
         public void Clear()
         {
             ConnectionsCollection.Clear();
+            MaxIDX = -1;
             wk = null;
         }
         /// <summary>
@@ -82,8 +79,7 @@ namespace IxveVel
         {
             foreach (var item in ConnectionsCollection)
             {
-                if (item.Value.State != ConnectionState.Closed)
-                    item.Value.Close();
+                item.Value.Close();
             }
         }
 
@@ -276,10 +272,6 @@ namespace IxveVel
 
         }
 
-        /// <summary>
-        /// When the array is empty the collection is set to null, so later use of this instance
-        /// throws.
-        /// </summary>
         public ELLATECConnections(SqlConnection[] dst, string applicationName = null, bool readOnly = false,
             bool DoOpen = false, CLog spl = null) : this(dst.Length, spl)
         {
@@ -300,7 +292,7 @@ namespace IxveVel
             }
             else
             {
-                ConnectionsCollection =null;
+                ConnectionsCollection.Clear();
                 wk = null;
             }
 

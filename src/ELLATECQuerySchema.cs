@@ -53,7 +53,7 @@ namespace IxveVel
             bcm.Clear();
             bool hasOK = true;
             string message = string.Empty;
-            spllog.KvClear();
+            spllog?.KvClear();
             message = string.Empty;
             foreach (var dc in columns)
             {
@@ -232,16 +232,13 @@ namespace IxveVel
 
         /// <summary>
         /// Builds " ORDER BY [c1],[c2] " from the clustered index's key columns, or returns an
-        /// empty string when there is no clustered index or the connection cannot be opened. This
-        /// also clears the column lists of the schema it is called on.
+        /// empty string when there is no clustered index or the connection cannot be opened.
         /// </summary>
         public string LoadDestinationOrder(ELLATECConnection DestinationConnection, string DestinationTable)
         {
             SQLObjectName quotedName = new SQLObjectName(DestinationTable);
             string orderby = string.Empty;
             string[] restrictions = new string[4] { null, quotedName.Schema, quotedName.ObjectName, null };
-            columns.Clear();
-            columnsOrdinal.Clear();
             ConnectionState ss = DestinationConnection.State;
             if (ss != ConnectionState.Open)
             {
@@ -410,8 +407,8 @@ namespace IxveVel
                 dw.SourceSqlCommand = new SqlCommand(sb.ToString());
                 dw.SourceType = DataWorker.eSourceType.Command;
                 dw.SourceSqlCommand.Connection = dw.SourceConnection.Connection;
-                spllog.KvAdd(CLog.skeys.sqlQuery, dw.SourceSqlCommand.CommandText, false);
-                spllog.WriteSplunkLog("MakeTableQuery", method, CLog.iseverity.info);
+                spllog?.KvAdd(CLog.skeys.sqlQuery, dw.SourceSqlCommand.CommandText, false);
+                spllog?.WriteSplunkLog("MakeTableQuery", method, CLog.iseverity.info);
             }
             else
             {

@@ -14,15 +14,11 @@ namespace IxveVel
     {
         RSACryptoServiceProvider rp = null;
         CLog _spl = null;
-        /// <summary>
-        /// spl is assigned after RSAKeyLoad runs, so a load failure inside the constructor is not
-        /// logged to it.
-        /// </summary>
         public RSA(string Key_Name = "ELLATEC", bool useMachineStore = true, CLog spl = null)
         {
             hasError = false;
             errormessage = null;
-            RSAKeyLoad(Key_Name, useMachineStore);
+            RSAKeyLoad(Key_Name, useMachineStore, spl);
             _spl = spl;
         }
         public bool hasError = false;

@@ -143,14 +143,17 @@ public class ConnectionTests
         Assert.Equal(5, cons.Length);
         Assert.Throws<ArgumentException>(() => cons[0] = first);
         cons.Clear();
-        cons[0] = first;
+        first = cons.Create(-1, sql.ConnectionString("src"));
+        Assert.Same(first, cons[0]);
         cons[1] = second;
         Assert.True(cons.CheckCollection());
-        first.Open();
-        cons.CloseAll();
-        Assert.Equal(ConnectionState.Closed, first.State);
 
         cons.Set(2, eWellKnownConnections.none);
+        cons.Set(3, new SqlConnection(sql.ConnectionString("dst")));
+        cons[3].Open();
+        cons.CloseAll();
+        Assert.Equal(ConnectionState.Closed, cons[3].State);
+        cons.ConnectionsCollection.Remove(3);
         Assert.False(cons.CheckCollection());
         Assert.True(cons[0].isReachable);
         Assert.False(cons[2].isReachable);
@@ -161,6 +164,7 @@ public class ConnectionTests
 
         Assert.Equal(1, new ELLATECConnections(eWellKnownConnections.crm).Create(-1, sql.ConnectionString("src")).RequestedIndex);
         Assert.Equal(2, new ELLATECConnections(new[] { eWellKnownConnections.crm, eWellKnownConnections.sap }).Create(-1, sql.ConnectionString("src")).RequestedIndex);
+        Assert.Equal(0, new ELLATECConnections(new SqlConnection[0]).Create(-1, sql.ConnectionString("src")).RequestedIndex);
     }
 
     [Fact]

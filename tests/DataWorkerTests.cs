@@ -213,7 +213,8 @@ public class DataWorkerTests
         sql.Run("src", $"create table dbo.{n} (id int not null, note nvarchar(30) null, memo varchar(20) null)");
         sql.Run("src", $"insert into dbo.{n} (id, note, memo) values (1, N'a note longer than ten', 'memo')");
         sql.Run("dst", $"create table dbo.{n} (id int not null primary key, note nvarchar(10) null, memo nvarchar(max) null)");
-        dw = new DataWorker("text", Co("src"), Co("dst"), new Bulker(log)) { SourceTable = "dbo." + n, Destination = "dbo." + n };
+        // Without a log.
+        dw = new DataWorker("text", new ELLATECConnection(sql.ConnectionString("src")), new ELLATECConnection(sql.ConnectionString("dst")), new Bulker(null)) { SourceTable = "dbo." + n, Destination = "dbo." + n };
         Assert.Equal(1, dw.ExecuteStream(ref error));
         Assert.False(error);
         Assert.Equal(new[] { "a note lon memo" }, sql.Column("dst", $"select note + ' ' + memo from dbo.{n}"));

@@ -14,9 +14,12 @@ public class RsaTests
         Directory.CreateDirectory(folder);
         try
         {
-            var missing = new IxveVel.RSA(name, false);
+            var log = new IxveVel.CLog(name);
+            var missing = new IxveVel.RSA(name, false, log);
             Assert.False(string.IsNullOrEmpty(missing.errormessage));
             Assert.True(missing.hasError);
+            log.CloseSplunkLog();
+            Assert.Contains(LogFile.Lines(name), l => l.Contains("modulestep=\"RSA.RSAKeyLoad\""));
 
             new IxveVel.RSA(name, false).RSAKeyLoadOrCreate(name, false, folder);
             Assert.Contains("<RSAKeyValue>", File.ReadAllText(Path.Combine(folder, name + ".xml")));

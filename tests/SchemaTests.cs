@@ -30,6 +30,7 @@ public class SchemaTests
 
         var dw = new DataWorker("schema", src, dst, new Bulker(log)) { SourceTable = "dbo." + s };
         Assert.False(source.MakeTableQuery(dw, dest, dst, "dbo." + d));
+        Assert.Equal(5, source.columns.Count);
         Assert.Equal($"SELECT [id],[name]=convert(varchar(5),SUBSTRING([name],1,5)),[flag]=convert(bit, CASE WHEN ISNULL([flag],0)<>0 THEN 1 ELSE 0 END)," +
             $"[small]=convert(int, [small]),[born]=convert(date, [born]) FROM [dbo].[{s}]  ORDER BY [id] ;", dw.SourceSqlCommand.CommandText);
         Assert.Equal(DataWorker.eSourceType.Command, dw.SourceType);
