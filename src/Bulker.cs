@@ -176,6 +176,9 @@ public class Bulker
             bp.AddSourceInfoToLog(this.spLog, true);
 
             block = "Mapping";
+            // MakeTableQuery turns a table source into a command; the table is kept so that each
+            // destination gets its own query.
+            string? sourceTable = bp.SourceType == DataWorker.eSourceType.Table ? bp.SourceTable : null;
             if (!error)
             {
                 for (int indx = 0; indx < bp.DestinationConnections.Length; indx++)
@@ -190,8 +193,10 @@ public class Bulker
                     {
                         // Table sources have no query yet; it is built from the destination schema
                         // and then its own schema is loaded, once per destination.
-                        if (bp.SourceType == DataWorker.eSourceType.Table)
+                        if (sourceTable != null)
                         {
+                            bp.SourceTable = sourceTable;
+                            bp.LoadSourceSchema(skipIdentity);
                             bp.SourceSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
                             bp.LoadSourceSchema(skipIdentity);
                         }
@@ -214,6 +219,11 @@ public class Bulker
                                 rs.Close();
                                 recordsAffected = bp.RecordsRead;
                             }
+                            else
+                            {
+                                error = true;
+                            }
+
                         }
                         else
                         {
@@ -280,6 +290,7 @@ public class Bulker
         {
             block = "Mapping";
             bp.AddSourceInfoToLog(this.spLog, false);
+            string? sourceTable = bp.SourceType == DataWorker.eSourceType.Table ? bp.SourceTable : null;
 
             if (!error)
             {
@@ -292,8 +303,10 @@ public class Bulker
                     // The result of LoadSchema is ignored here, unlike in ExecuteStream; the
                     // schema check below decides instead.
                     schema.LoadSchema(ellatecCO.Connection, bp.Destinations[indx], bp.SchemaReaderBehaviour, skipIdentity);
-                    if (bp.SourceType == DataWorker.eSourceType.Table)
+                    if (sourceTable != null)
                     {
+                        bp.SourceTable = sourceTable;
+                        bp.LoadSourceSchema(skipIdentity);
                         bp.SourceSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
                         bp.LoadSourceSchema(skipIdentity);
                     }
@@ -318,6 +331,11 @@ public class Bulker
                                 this.SqlCommands.BulkTo(ellatecCO.Connection, rs, bp.Destinations[indx], schema.bcm, ref error, true, bp, -1);
                                 rs.Close();
                             }
+                            else
+                            {
+                                error = true;
+                            }
+
                         }
                         else
                         {
@@ -588,14 +606,16 @@ public class Bulker
         return (this.Execute(taskName, conSource, new SqlConnection[1] { conDest }, sourceQuery, sourceType, destinationObject, minRecords, ref error, options, SqlPa));
     }
     /// <summary>
-    /// Uses sqlRdr only for mapping and streams it into each destination. A reader can be consumed
-    /// once, so every destination after the first receives no rows. Always returns 0, and
-    /// messagesGlobal is never written.
+    /// Maps sqlRdr's columns by name and streams it into each destination, as ExecuteStream does;
+    /// a load below minRecords is rolled back. A reader can be consumed once, so every destination
+    /// after the first receives no rows. Returns the count of the last load and reports into
+    /// messagesGlobal.
     /// </summary>
     public int Execute(string taskName, SqlDataReader sqlRdr, SqlConnection[] conDests, string sourceQuery, CommandType sourceType, string destinationObject, int minRecords, ref bool error, ref StringBuilder? messagesGlobal, bool alternateFill = false)
     {
         string? block = "Execute";
         int recordsAffected = 0;
+        StringBuilder localMessages = new StringBuilder();
         string errString = string.Empty;
         this.spLog?.SeverityReset();
 
@@ -621,10 +641,22 @@ public class Bulker
                     sqlDt.Columns[indx].Unique = false;
                 }
 
+                DataWorker bp = new DataWorker(taskName, this) { MinRecords = minRecords };
                 foreach (SqlConnection conDest in conDests)
                 {
                     this.SqlCommands.checkSchemas(conDest, sqlDt, destinationObject, ref error, ref columnMappings, this.spLog);
-                    this.SqlCommands.BulkTo(conDest, sqlRdr, destinationObject, ref error, keepOpen: true, timeout: -1);
+                    SortedList<int, SqlBulkCopyColumnMapping> bcm = new SortedList<int, SqlBulkCopyColumnMapping>();
+                    for (int indx = 0; indx < columnMappings.Count; indx++)
+                    {
+                        bcm.Add(indx, columnMappings[indx]);
+                    }
+                    this.SqlCommands.BulkTo(conDest, sqlRdr, destinationObject, bcm, ref error, keepOpen: true, bp, timeout: -1);
+                    recordsAffected = bp.RecordsRead;
+                    localMessages.AppendLine($"Process:task={taskName}, records= {recordsAffected}");
+                    if (error)
+                    {
+                        localMessages.AppendLine($"{this.htmlLog.strError}:Query={taskName}, {bp.GetErrormessage()}");
+                    }
                 }
             }
         }
@@ -632,10 +664,22 @@ public class Bulker
         {
             errString = ex.Message;
             error = true;
+            localMessages.AppendLine($"{this.htmlLog.strError}:Query={taskName}, fatal error {ex.Message}");
             this.spLog?.WriteException(taskName, block, ex);
         }
+        if (messagesGlobal != null)
+        {
+            if (!error)
+            {
+                messagesGlobal.AppendLine($"{this.htmlLog.strSuccess}: BulkLoad={htmlLog.mdString(taskName)}, records={recordsAffected}");
+            }
+            else
+            {
+                messagesGlobal.Append(localMessages);
+            }
+        }
         this.spLog?.KvClear(andPersistent: true);
-        return (0);
+        return (recordsAffected);
     }
 
     /// <summary>

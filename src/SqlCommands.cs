@@ -132,8 +132,9 @@ namespace IxveVel
                 {
                     whereFrom = "GetFK";
                     // The foreign-key lookup uses a separate connection. A command on sqlCon
-                    // without the pending transaction attached would be rejected.
-                    cnFK = new SqlConnection(sqlCon.ConnectionString);
+                    // without the pending transaction attached would be rejected. A clone keeps
+                    // the credentials that ConnectionString drops after Open.
+                    cnFK = (SqlConnection)((ICloneable)sqlCon).Clone();
                     cnFK.Open();
                     // Each row gives the referencing table as [schema].[table] and the constraint
                     // name, ready to be put into ALTER TABLE.
@@ -187,23 +188,6 @@ namespace IxveVel
                         deleteall.ExecuteNonQuery();
                         spLog?.WriteSplunkLog(nameof(DeleteBeforeBulk), whereFrom);
                         messages?.AppendLine($"{htmlLog.strSuccess}:Query={nameof(DeleteBeforeBulk)} TableName={TableName}");
-                        // The constraints are re-enabled and the separate connection released only
-                        // on the success path.
-                        if (truncatedest && FKs != null && getFK != null)
-                        {
-                            whereFrom = "Check FK";
-                            foreach (DataRow dr in FKs.Rows)
-                            {
-                                getFK.CommandText = $"ALTER TABLE {dr[0]} CHECK CONSTRAINT [{dr[1]}];";
-                                getFK.ExecuteNonQuery();
-                            }
-                            FKs.Dispose();
-                            FKs = null;
-                            getFK.Dispose();
-                            getFK = null;
-                            cnFK?.Dispose();
-                            cnFK = null;
-                        }
                     }
                     catch (Exception ex)
                     {
@@ -215,6 +199,32 @@ namespace IxveVel
                     }
                     finally
                     {
+                        // The constraints are re-enabled and the separate connection released
+                        // whether the delete succeeded or not.
+                        if (truncatedest && FKs != null && getFK != null)
+                        {
+                            try
+                            {
+                                whereFrom = "Check FK";
+                                foreach (DataRow dr in FKs.Rows)
+                                {
+                                    getFK.CommandText = $"ALTER TABLE {dr[0]} CHECK CONSTRAINT [{dr[1]}];";
+                                    getFK.ExecuteNonQuery();
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                this.spLog?.WriteException(nameof(DeleteBeforeBulk), whereFrom, ex);
+                                messages?.AppendLine($"{htmlLog.strError}:Query={nameof(DeleteBeforeBulk)} TableName={TableName},Message={ex.Message}");
+                                error = true;
+                            }
+                            FKs.Dispose();
+                            FKs = null;
+                            getFK.Dispose();
+                            getFK = null;
+                            cnFK?.Dispose();
+                            cnFK = null;
+                        }
                         if (!alreadyopen)
                         {
                             if (sqlCon != null) { sqlCon.Close(); }
@@ -363,23 +373,20 @@ namespace IxveVel
 
                     if (dr != null)
                     {
-                        // Result sets are walked only when the first one has rows. When it has
-                        // none, both counts stay 0 and the call still counts as a success.
-                        if (dr.HasRows)
+                        // Every result set is walked, empty or not. A batch without a result set
+                        // gives 0 for both counts and still counts as a success.
+                        do
                         {
-                            do
+                            if (dr.FieldCount > 0)
                             {
                                 resultSets += 1;
-                                if (dr.HasRows)
+                                while (dr.Read())
                                 {
-                                    while (dr.Read())
-                                    {
-                                        RecordsRead += 1;
-                                    }
+                                    RecordsRead += 1;
                                 }
                             }
-                            while (dr.NextResult());
                         }
+                        while (dr.NextResult());
                         // Only the record count matters here, an empty result is not an error
                     }
                     if ((dr != null))
@@ -571,6 +578,10 @@ namespace IxveVel
                             this.spLog?.WriteSplunkLogM(whereFrom);
                         }
                     }
+                    else
+                    {
+                        error = true;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -693,6 +704,10 @@ namespace IxveVel
                             this.spLog?.WriteSplunkLogM(whereFrom);
                         }
                     }
+                    else
+                    {
+                        error = true;
+                    }
                 }
 
                 catch (Exception ex)
@@ -707,8 +722,8 @@ namespace IxveVel
 
         /// <summary>
         /// Streams dt into destTable using the column mappings in bcm, taken in key order. The
-        /// options, batch size and task name come from bp. TRUNCATE is used only when bp.Options is
-        /// truncatedest and no foreign key references destTable, otherwise DELETE. Results and
+        /// options, batch size and task name come from bp. TRUNCATE is used only when bp.Options
+        /// holds truncatedest and no foreign key references destTable, otherwise DELETE. Results and
         /// errors are written back into bp.
         /// </summary>
         public bool BulkTo(SqlConnection sqlCO, SqlDataReader dt, string destTable, SortedList<int, SqlBulkCopyColumnMapping> bcm, ref bool error, bool keepOpen,
@@ -749,7 +764,7 @@ int timeout = -1, bool MarkDown = false)
                         using (SqlTransaction sqlTransaction = sqlCO.BeginTransaction())
                         {
                             whereFrom = "Delete";
-                            bool truncatedest = bp.Options == Bulker.bBulkOptions.truncatedest;
+                            bool truncatedest = (bp.Options & Bulker.bBulkOptions.truncatedest) == Bulker.bBulkOptions.truncatedest;
                             this.DeleteBeforeBulk(sqlCO, destTable, ref error, sqlTransaction, truncatedest);
                             if (!error)
                             {
@@ -831,6 +846,11 @@ int timeout = -1, bool MarkDown = false)
                             }
                         }
                     }
+                    else
+                    {
+                        error = true;
+                        bp.Error = DataWorker.eErrorType.ErrorConnection;
+                    }
                     if (!keepOpen)
                     {
                         if (sqlCO != null && sqlCO.State == ConnectionState.Open)
@@ -851,8 +871,8 @@ int timeout = -1, bool MarkDown = false)
         }
 
         /// <summary>
-        /// Same flow as the reader overload, for an in-memory DataTable. bp.Error and
-        /// bp.ErrorDetail are not set here. Only bp.RecordsRead is written back.
+        /// Same flow as the reader overload, for an in-memory DataTable. Results and errors are
+        /// written back into bp.
         /// </summary>
         public bool BulkTo(SqlConnection sqlCO, DataTable dt, string destTable, SortedList<int, SqlBulkCopyColumnMapping> bcm, ref bool error, bool keepOpen,
 DataWorker bp,
@@ -889,7 +909,7 @@ int timeout = -1, bool MarkDown = false)
                         using (SqlTransaction sqlTransaction = sqlCO.BeginTransaction())
                         {
                             whereFrom = "delete";
-                            bool truncatedest = bp.Options == Bulker.bBulkOptions.truncatedest;
+                            bool truncatedest = (bp.Options & Bulker.bBulkOptions.truncatedest) == Bulker.bBulkOptions.truncatedest;
                             this.DeleteBeforeBulk(sqlCO, destTable, ref error, sqlTransaction, truncatedest);
                             if (!error)
                             {
@@ -919,22 +939,29 @@ int timeout = -1, bool MarkDown = false)
                                         bp.RecordsRead = recCount;
                                         this.spLog?.KvSet(CLog.skeys.recordsAffected, recCount);
                                         this.spLog?.KvSet(CLog.skeys.minRecords, bp.MinRecords);
+                                        bp.Error = DataWorker.eErrorType.Success;
                                         // A count below bp.MinRecords sets error, so the commit
                                         // below becomes a rollback.
                                         if (recCount < bp.MinRecords)
                                         {
-                                            this.spLog?.WriteSplunkLog(bp.TaskName, null, CLog.iseverity.err, $"Not enough records {recCount}<{bp.MinRecords}");
+                                            bp.Error = DataWorker.eErrorType.NotEnougRecords;
+                                            bp.ErrorDetail = $"Not enough records {recCount}<{bp.MinRecords}";
+                                            this.spLog?.WriteSplunkLog(bp.TaskName, null, CLog.iseverity.err, bp.ErrorDetail);
                                             error = true;
                                         }
                                     }
                                     catch (SqlException sqlex)
                                     {
+                                        bp.Error = DataWorker.eErrorType.BulkError;
+                                        bp.ErrorDetail = sqlex.Message;
                                         this.spLog?.WriteException(whereFrom, sqlex, nameof(BulkTo));
                                         this.messages?.AppendLine($"{htmlLog.strError}:Message=BulkLoad {mdName}: {sqlex.Message}  ");
                                         error = true;
                                     }
                                     catch (Exception ex)
                                     {
+                                        bp.Error = DataWorker.eErrorType.BulkError;
+                                        bp.ErrorDetail = ex.Message;
                                         this.spLog?.WriteException(whereFrom, ex, nameof(BulkTo));
                                         this.messages?.AppendLine($"{htmlLog.strError}:Message=BulkLoad {mdName}: {ex.Message}  ");
                                         error = true;
@@ -954,6 +981,11 @@ int timeout = -1, bool MarkDown = false)
                                 this.spLog?.WriteSplunkLog(bp.TaskName, whereFrom, CLog.iseverity.info, "Commit");
                             }
                         }
+                    }
+                    else
+                    {
+                        error = true;
+                        bp.Error = DataWorker.eErrorType.ErrorConnection;
                     }
                     if (!keepOpen)
                     {
@@ -1060,6 +1092,10 @@ int timeout = -1, bool MarkDown = false)
                                 this.spLog?.WriteSplunkLogM(whereFrom, CLog.iseverity.info, "Commit");
                             }
                         }
+                    }
+                    else
+                    {
+                        error = true;
                     }
                     if (!keepOpen)
                     {
@@ -1284,6 +1320,7 @@ int timeout = -1, bool MarkDown = false)
             try
             {
                 StringBuilder cmdkill = new();
+                HashSet<string> killed = new();
                 DataTable? checkTab = null;
 
                 string sqlLogins = $"select s.login_name,s.status,o.name,l.request_mode,l.request_session_id,s.login_name from sys.dm_tran_locks l " +
@@ -1317,9 +1354,11 @@ int timeout = -1, bool MarkDown = false)
                                 status = checkTab.Rows[i]["status"].ToString();
                                 mode = checkTab.Rows[i]["request_mode"].ToString();
                                 messages?.AppendLine($"Info: {tablename} locked by {login} session {request_session_id} status {status} mode {mode}");
-                                // One KILL per row, so a session holding several locks appears
-                                // more than once.
-                                cmdkill.Append($"kill {request_session_id};");
+                                // One KILL per session, however many locks it holds.
+                                if (killed.Add(request_session_id))
+                                {
+                                    cmdkill.Append($"kill {request_session_id};");
+                                }
                             }
                         }
                         else
@@ -1520,11 +1559,10 @@ int timeout = -1, bool MarkDown = false)
                 {
                     sqlCon.OpenWithRetries(out wasopen, out _, 10);
                 }
-                // CloseConnection closes sqlCon once Load has finished reading, even when it was
-                // open on entry.
-                SqlDataReader dr = cmdGetTable.ExecuteReader(CommandBehavior.CloseConnection);
+                SqlDataReader dr = cmdGetTable.ExecuteReader();
                 dt = new DataTable();
                 dt.Load(dr);
+                dr.Close();
                 messages?.AppendLine($"{htmlLog.strSuccess}:Function=GetTable,Query={qryname},records={dt?.Rows.Count ?? -1}");
             }
             catch (Exception ex)

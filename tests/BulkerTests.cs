@@ -79,13 +79,23 @@ public class BulkerTests
         sql.People("dst", 1, t);
         var bulker = new Bulker(log);
         using var source = sql.Open("src");
-        string query = $"select id, name from dbo.{t}";
-        using var reader = new SqlCommand(query, source).ExecuteReader();
+        // Columns are mapped by name.
+        string query = $"select name, id from dbo.{t}";
         bool error = false;
-        StringBuilder none = null;
-        bulker.Execute("reader", reader, new[] { Co("dst") }, query, CommandType.Text, "dbo." + t, 0, ref error, ref none);
+        var report = new StringBuilder();
+        using (var reader = new SqlCommand(query, source).ExecuteReader())
+            Assert.Equal(3, bulker.Execute("reader", reader, new[] { Co("dst") }, query, CommandType.Text, "dbo." + t, 0, ref error, ref report));
         Assert.False(error);
         Assert.Equal(new[] { "name1", "name2", "name3" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
+        Assert.Contains("Success</span>: BulkLoad=`reader`, records=3", report.ToString());
+
+        // Below the minimum the load is rolled back.
+        query += " where id = 1";
+        using (var reader = new SqlCommand(query, source).ExecuteReader())
+            bulker.Execute("few", reader, new[] { Co("dst") }, query, CommandType.Text, "dbo." + t, 5, ref error, ref report);
+        Assert.True(error);
+        Assert.Equal(3, sql.Count("dst", "dbo." + t));
+        Assert.Contains("Not enough records 1<5", report.ToString());
     }
 
     [Fact]

@@ -140,6 +140,15 @@ public class DataWorkerTests
         dw = new DataWorker("audited", Co("src"), Co("dst"), bulker) { SourceStoredProcedure = $"dbo.{t}_audited", Destination = "dbo." + t, Options = Bulker.bBulkOptions.truncatedest };
         Assert.Equal(3, dw.ExecuteStream(ref error));
         Assert.Equal(1, sql.Count("src", $"dbo.{t}_audit"));
+
+        // A source that fails when it runs is an error.
+        sql.Run("src", $"create procedure dbo.{t}_broken as insert into dbo.{t}_audit (at) values (1/0); select id, name from dbo.{t}");
+        dw = new DataWorker("broken", Co("src"), Co("dst"), bulker) { SourceStoredProcedure = $"dbo.{t}_broken", Destination = "dbo." + t };
+        Assert.Equal(0, dw.ExecuteStream(ref error));
+        Assert.True(error);
+        error = false;
+        Assert.Equal(0, bulker.ExecuteDataTable(dw, ref error));
+        Assert.True(error);
     }
 
     [Fact]
@@ -188,7 +197,7 @@ public class DataWorkerTests
         string seeded = LogFile.Unique("I");
         sql.Run("dst", $"create table dbo.{seeded} (id int identity(1,1) not null primary key, name nvarchar(50) not null)");
         sql.Run("dst", $"insert into dbo.{seeded} (name) values (N'a'), (N'b'), (N'c'), (N'd'), (N'e')");
-        dw = new DataWorker("reseed", Co("src"), Co("dst"), new Bulker(log)) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + seeded, Options = Bulker.bBulkOptions.truncatedest };
+        dw = new DataWorker("reseed", Co("src"), Co("dst"), new Bulker(log)) { SourceQuery = $"select id, name from dbo.{t}", Destination = "dbo." + seeded, Options = Bulker.bBulkOptions.truncatedest | Bulker.bBulkOptions.alternatefill };
         Assert.Equal(3, dw.ExecuteStream(ref error));
         Assert.False(error);
         sql.Run("dst", $"insert into dbo.{seeded} (name) values (N'new')");
@@ -202,12 +211,20 @@ public class DataWorkerTests
         sql.Run("src", $"create table dbo.{s} (id smallint not null, name nvarchar(20) null, flag int null)");
         sql.Run("src", $"insert into dbo.{s} (id, name, flag) values (2, N'Alexandra', 0), (1, N'Bob', 5), (3, null, null)");
         sql.Run("dst", $"create table dbo.{s} (id int not null primary key, name varchar(5) null, flag bit not null)");
-        var dw = new DataWorker("table", Co("src"), Co("dst"), new Bulker(log)) { SourceTable = "dbo." + s, Destination = "dbo." + s };
+        sql.Run("dst2", $"create table dbo.{s} (id int not null primary key, name nvarchar(20) null, flag bit not null)");
+        var dw = new DataWorker("table", Co("src"), new[] { Co("dst"), Co("dst2") }, new Bulker(log)) { SourceTable = "dbo." + s, Destination = "dbo." + s };
         bool error = false;
         Assert.Equal(3, dw.ExecuteStream(ref error));
         Assert.False(error);
         Assert.Equal(new[] { "1 Bob 1", "2 Alexa 0", "3  0" },
             sql.Column("dst", $"select convert(varchar(5), id) + ' ' + isnull(name, '') + ' ' + convert(varchar(1), flag) from dbo.{s} order by id"));
+        // Each destination gets its own query.
+        Assert.Equal(new[] { "Bob", "Alexandra", "" }, sql.Column("dst2", $"select isnull(name, '') from dbo.{s} order by id"));
+        sql.Run("dst2", $"delete from dbo.{s}");
+        var bulker = new Bulker(log);
+        dw = new DataWorker("table", Co("src"), new[] { Co("dst"), Co("dst2") }, bulker) { SourceTable = "dbo." + s, Destination = "dbo." + s };
+        Assert.Equal(3, bulker.ExecuteDataTable(dw, ref error));
+        Assert.Equal(new[] { "Bob", "Alexandra", "" }, sql.Column("dst2", $"select isnull(name, '') from dbo.{s} order by id"));
 
         string n = LogFile.Unique("N");
         sql.Run("src", $"create table dbo.{n} (id int not null, note nvarchar(30) null, memo varchar(20) null)");
@@ -229,11 +246,17 @@ public class DataWorkerTests
         dt.Columns.Add("name", typeof(string));
         dt.Rows.Add(7, "seven");
         dt.Rows.Add(8, "eight");
-        var dw = new DataWorker("datatable", (ELLATECConnection)null, Co("dst"), new Bulker(log)) { SourceDataTable = dt, Destination = "dbo." + t };
+        var dw = new DataWorker("datatable", (ELLATECConnection)null, Co("dst"), new Bulker(log)) { SourceDataTable = dt, Destination = "dbo." + t, Options = Bulker.bBulkOptions.truncatedest | Bulker.bBulkOptions.alternatefill };
         bool error = false;
         Assert.Equal(2, dw.ExecuteStream(ref error));
         Assert.False(error);
         Assert.Equal(new[] { "seven", "eight" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
+        Assert.Contains(LogFile.Lines(proc), l => l.Contains($"truncate table dbo.{t}"));
+
+        dw = new DataWorker("few", (ELLATECConnection)null, Co("dst"), new Bulker(log)) { SourceDataTable = dt, Destination = "dbo." + t, MinRecords = 5 };
+        dw.ExecuteStream(ref error);
+        Assert.True(error);
+        Assert.Equal("Not enough records 2<5", dw.GetErrormessage());
     }
 
     [Fact]

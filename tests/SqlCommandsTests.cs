@@ -33,6 +33,13 @@ public class SqlCommandsTests
         Assert.Equal(false, sql.Run("dst", "select is_disabled from sys.foreign_keys where name = @n", ("@n", "FK_" + child)));
         Assert.Contains($"Success:Query=DeleteBeforeBulk TableName=dbo.{t}", sc.messages.ToString());
 
+        // A delete that fails sets the keys back to CHECK too.
+        using (var other = sql.Open("dst"))
+        using (var foreign = other.BeginTransaction())
+            Assert.True(sc.DeleteBeforeBulk(c, "dbo." + t, ref error, foreign, truncatedest: true));
+        Assert.Equal(false, sql.Run("dst", "select is_disabled from sys.foreign_keys where name = @n", ("@n", "FK_" + child)));
+        error = false;
+
         using (var tran = c.BeginTransaction())
         {
             Assert.True(sc.DeleteBeforeBulk(c, "dbo." + t, ref error, tran));
@@ -54,8 +61,13 @@ public class SqlCommandsTests
     {
         string t = sql.People("src", 3);
         sql.Run("src", $"create procedure dbo.{t}_two as select id from dbo.{t}; select 1 as one");
+        sql.Run("src", $"create procedure dbo.{t}_firstempty as select id from dbo.{t} where id < 0; select id from dbo.{t}");
         bool error = false;
         Assert.Equal(4, sc.ExecProc(Co("src"), $"dbo.{t}_two", 0, ref error, keepOpen: false));
+        Assert.Equal(3, sc.ExecProc(Co("src"), $"dbo.{t}_firstempty", 0, ref error, keepOpen: false));
+        Assert.Contains($"Success:Query=src.dbo.{t}_firstempty,resultsets=2,records=3", sc.messages.ToString());
+        Assert.Equal(0, sc.ExecProc(Co("src"), $"update dbo.{t} set name = name", 0, ref error, false, isProc: false));
+        Assert.Contains("set name = name,resultsets=0,records=0", sc.messages.ToString());
         Assert.Equal(6, sc.ExecProc(Co("src"), $"select id from dbo.{t}; select id from dbo.{t}", 0, ref error, false, isProc: false));
         Assert.Contains($"Success:Query=src.dbo.{t}_two,resultsets=2,records=4", sc.messages.ToString());
         Assert.Null(sc.ExecProcScalar("missing", Co("src"), $"dbo.{t}_none", false, ref error));
@@ -150,10 +162,11 @@ public class SqlCommandsTests
         for (int i = 0; i < 25 && db == null; i++)
             if ((int)sql.Run("locks" + i, "select DB_ID()") == 25) db = "locks" + i;
         Assert.NotNull(db);
-        string t = sql.People(db, 1);
+        string t = sql.People(db, 1), other = sql.People(db, 0);
         using var holder = sql.Open(db);
         var tran = holder.BeginTransaction();
         new SqlCommand($"insert into dbo.{t} (id, name) values (2, N'locked')", holder, tran).ExecuteNonQuery();
+        new SqlCommand($"insert into dbo.{other} (id, name) values (1, N'locked')", holder, tran).ExecuteNonQuery();
 
         object spid = new SqlCommand("select @@spid", holder, tran).ExecuteScalar();
 
@@ -161,7 +174,8 @@ public class SqlCommandsTests
         bool error = false;
         sc.GetLockInfo(checker, "dbo." + t, ref error);
         Assert.Contains($"Info: dbo.{t} locked by tester session {spid} status sleeping mode X", sc.messages.ToString());
-        sc.GetLockInfo(checker, "dbo." + t, ref error, doKill: true);
+        // One session holding two locks is killed once.
+        sc.GetLockInfo(checker, null, ref error, doKill: true);
         Assert.False(error);
         Assert.Equal(1, sql.Count(db, "dbo." + t));
         sc.GetLockInfo(checker, "dbo." + t, ref error);
@@ -202,6 +216,10 @@ public class SqlCommandsTests
         Assert.Null(sc.GetTable(Co("src"), "dbo.nothere", 0, ref error));
         Assert.True(error);
         Assert.Null(sc.GetTable(Co("src"), $"dbo.{t}_get", 0, ref error));
+        error = false;
+        using var open = sql.Open("src");
+        Assert.Equal(2, sc.GetTable(open, $"dbo.{t}_get", 0, ref error).Rows.Count);
+        Assert.Equal(ConnectionState.Open, open.State);
     }
 
     [Fact]

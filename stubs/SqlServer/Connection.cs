@@ -99,11 +99,16 @@ sealed class Connection
         int packetSize = BinaryPrimitives.ReadInt32LittleEndian(d.AsSpan(8));
         session.Login = Field(40);
         string database = Field(68);
+        r.Pos = 46;
+        bool noPassword = r.UShort() == 0;
         r.Pos = 80;
         var w = new TokenWriter();
         if (r.UShort() > 0 || session.Login.Length == 0)
-        {
             w.Message(true, 18456, 14, "Login failed: the stand-in takes SQL logins only.");
+        else if (noPassword)
+            w.Message(true, 18456, 14, $"Login failed for user '{session.Login}'.");
+        if (w.Length > 0)
+        {
             w.Done(0xFD, TokenWriter.DoneError, 0, 0);
             return w.ToArray();
         }

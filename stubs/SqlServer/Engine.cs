@@ -347,13 +347,13 @@ sealed partial class Engine
         var ordinals = spec.Columns.Count > 0
             ? spec.Columns.Select(c => Ordinal(t, c.MultiPartIdentifier.Identifiers.Last().Value)).ToList()
             : Enumerable.Range(0, t.Columns.Count).Where(i => !t.Columns[i].Identity).ToList();
+        if (ses.FmtOnly) { return; }
         List<object[]> rows;
         if (spec.InsertSource is ValuesInsertSource vs)
             rows = vs.RowValues.Select(rv => rv.ColumnValues.Select(e => Eval(e, new Row(scope))).ToArray()).ToList();
         else if (spec.InsertSource is SelectInsertSource ss)
             rows = Query(ss.Select, scope).Rows;
         else throw new SqlError(102, "Incorrect syntax near 'INSERT': this source is not run by the stand-in.");
-        if (ses.FmtOnly) { return; }
         bool identityGiven = ordinals.Any(o => t.Columns[o].Identity);
         if (identityGiven)
             throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{t.Name}' when IDENTITY_INSERT is set to OFF.");
