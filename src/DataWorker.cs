@@ -262,9 +262,8 @@ namespace IxveVel
         /// </summary>
         public void SourceConnectionSet(eWellKnownConnections src)
         {
-            // The value 0 clears the source only when one exists; with no current source, 0 still
-            // reaches the else branch and builds a connection for code 0.
-            if (src == 0 && SourceConnection != null) { SourceConnection = null; }
+            // The value 0 (none) leaves no source.
+            if (src == 0) { SourceConnection = null; }
             else { SourceConnection = new ELLATECConnection(src); }
             if (SourceConnection != null && SourceConnection.doOpen && SourceConnection.State == ConnectionState.Closed)
             {
@@ -303,7 +302,7 @@ namespace IxveVel
         /// <param name="src"></param>
         public void SourceConnectionSet(SqlConnection src)
         {
-            if (src == null && SourceConnection != null) { SourceConnection = null; }
+            if (src == null) { SourceConnection = null; }
             else { SourceConnection = new ELLATECConnection(src); }
 
             if (SourceConnection != null && SourceConnection.doOpen && SourceConnection.State == ConnectionState.Closed)
@@ -525,9 +524,7 @@ namespace IxveVel
 
             Reset(taskname, withSource);
             if (!withSource) { SourceConnectionSet(coSource); }
-            // coSource is dereferenced without a null check, so passing null here throws after the
-            // reset has already cleared the worker's state.
-            if (_SpLog == null && coSource.splog != null) { _SpLog = coSource.splog; }
+            if (_SpLog == null && coSource?.splog != null) { _SpLog = coSource.splog; }
             DestinationConnectionsSet(coDest);
 
         }
@@ -536,7 +533,7 @@ namespace IxveVel
             bool withSource = (SourceConnection != null && SourceConnection == coSource);
             Reset(taskname, withSource);
             if (!withSource) { SourceConnectionSet(coSource); }
-            if (_SpLog == null && coSource.splog != null) { _SpLog = coSource.splog; }
+            if (_SpLog == null && coSource?.splog != null) { _SpLog = coSource.splog; }
             DestinationConnectionsSet(coDest);
         }
         public void Reset(string taskname, ELLATECConnection coSource)
@@ -544,7 +541,7 @@ namespace IxveVel
             bool withSource = (SourceConnection != null && SourceConnection == coSource);
             Reset(taskname, withSource);
             if (!withSource) { SourceConnectionSet(coSource); }
-            if (_SpLog == null && coSource.splog != null) { _SpLog = coSource.splog; }
+            if (_SpLog == null && coSource?.splog != null) { _SpLog = coSource.splog; }
         }
         [Obsolete("This method has been deprecated. Use Reset(sourceConnection,DestinationConnections) instead.", true)]
         public void Reset() { Reset(null,false); }
@@ -639,6 +636,7 @@ namespace IxveVel
         public eSourceType Prepare()
         {
             // checks eerst
+            Error = eErrorType.Success;
             ErrorDetail = string.Empty;
             DestinationType = eDestinationType.Table;
             // Order of checks matters: a missing source wins over everything, and having no
@@ -726,18 +724,18 @@ namespace IxveVel
             // Parameters are attached to _SourceSqlCommand, which is null for Table and DataTable
             // sources, so SqlParameters must only be set together with a query, procedure or
             // command source.
+            // Only parameters that the command does not hold yet are added, so Prepare may run again.
             if (SqlParameters != null && SqlParameters.Length > 0)
-            { _SourceSqlCommand.Parameters.AddRange(SqlParameters); }
+            { _SourceSqlCommand.Parameters.AddRange(SqlParameters.Where(p => !_SourceSqlCommand.Parameters.Contains(p)).ToArray()); }
             if (TransAction != null && _SourceSqlCommand.Transaction == null) { _SourceSqlCommand.Transaction = TransAction; }
 
             // Identity columns are skipped in the schema exactly when KeepIdentity is not in
             // BCOptions; the default options include KeepIdentity, so by default identities are
             // loaded.
             bool skipIdentity = (this.BCOptions & SqlBulkCopyOptions.KeepIdentity) != SqlBulkCopyOptions.KeepIdentity;
-            // A schema failure is not reported through Error; only ErrorDetail and SourceType =
-            // Error mark it, which callers detect through the return value.
+            // A schema failure is reported as FillSchemaError, with SourceType = Error.
             try { this.LoadSourceSchema(skipIdentity); }
-            catch (Exception err) { this.ErrorDetail = err.Message; SourceType = eSourceType.Error; }
+            catch (Exception err) { Error = eErrorType.FillSchemaError; this.ErrorDetail = err.Message; SourceType = eSourceType.Error; }
             return SourceType;
 
         }
@@ -757,7 +755,7 @@ namespace IxveVel
                     spLog?.KvAddCommand(CLog.skeys.sqlFrom, _SourceSqlCommand, null, persistent);
                     break;
                 case eSourceType.Query :
-                    spLog?.KvAdd(CLog.skeys.sqlFrom, _SourceQuery + $" --(db {SourceConnection.Connection.DataSource}.{SourceConnection.Connection.Database})", persistent);
+                    spLog?.KvAdd(CLog.skeys.sqlFrom, (_SourceQuery ?? _SourceStoredProcedure) + $" --(db {SourceConnection.Connection.DataSource}.{SourceConnection.Connection.Database})", persistent);
                     break;
                 case eSourceType.Table :
                     spLog?.KvAdd(CLog.skeys.sqlFrom, _SourceTable + $" --(db {SourceConnection.Connection.DataSource}.{SourceConnection.Connection.Database})", persistent);
@@ -861,6 +859,7 @@ namespace IxveVel
         }
         public void FillData(System.Data.DataTable tSrc)
         {
+            int rowsBefore = tSrc.Rows.Count;
             try
             {
                 switch (SourceType)
@@ -873,9 +872,8 @@ namespace IxveVel
                         break;
 
                 }
-                // RecordsRead counts rows in tSrc after the fill, including any rows the table
-                // already held.
-                RecordsRead = tSrc.Rows.Count;
+                // RecordsRead counts the rows that this fill read, not those the table already held.
+                RecordsRead = tSrc.Rows.Count - rowsBefore;
             }
             catch (Exception err)
             {
@@ -896,7 +894,7 @@ namespace IxveVel
 
             try
             {
-                if (_SourceSqlCommand == null) { error = true; }
+                if (_SourceSqlCommand == null) { Error = eErrorType.NoQuery; error = true; }
                 else
                 {
                     SourceConnection.Open();
@@ -928,16 +926,15 @@ namespace IxveVel
             ResultObject = null;
             if (Prepare() == eSourceType.Error)
             {
-                // Replaces the specific Prepare error, such as NoSource, with PrepareError, so
-                // GetErrormessage reports only "Other error" here.
-                Error = eErrorType.PrepareError;
+                // Keeps a specific Prepare error, such as NoSource or NoQuery.
+                if (Error == eErrorType.Success) { Error = eErrorType.PrepareError; }
                 error = true;
                 _SpLog?.WriteSplunkLog(TaskName, tskp, CLog.iseverity.err, GetErrormessage());
                 return ResultObject;
             }
             try
             {
-                if (_SourceSqlCommand == null) { error = true; }
+                if (_SourceSqlCommand == null) { Error = eErrorType.NoQuery; error = true; }
                 else
                 {
                     if (CommandTimeout > 0) { _SourceSqlCommand.CommandTimeout = CommandTimeout; }
@@ -968,8 +965,7 @@ namespace IxveVel
             if (Prepare() == eSourceType.Error)
             {
                 error = true;
-                // Keeps a specific Prepare error; PrepareError is set only when the failure came
-                // from a schema exception that left Error at Success.
+                // Keeps a specific Prepare error.
                 if (Error == eErrorType.Success) { Error = eErrorType.PrepareError; }
                 _SpLog?.WriteSplunkLog(TaskName, tskp, CLog.iseverity.err, GetErrormessage());
                 return RecordsRead;
@@ -991,9 +987,8 @@ namespace IxveVel
                     if (logall) { _SpLog?.KvAddCommand(CLog.skeys.sqlQuery, _SourceSqlCommand, null); }
                     if (SourceConnection.Open())
                     {
-                        // The affected-row count goes to ResultObject; the return value stays
-                        // RecordsRead, which is 0 on this path.
-                        ResultObject = _SourceSqlCommand.ExecuteNonQuery();
+                        // The affected-row count is returned and kept in ResultObject.
+                        ResultObject = RecordsRead = _SourceSqlCommand.ExecuteNonQuery();
                         if (logall) { _SpLog?.WriteSplunkLog(TaskName, "ExecuteNonQuery", CLog.iseverity.info); }
                         SourceConnection.Close(false);
 
@@ -1057,6 +1052,13 @@ namespace IxveVel
                                 // closed again after it; if the copy throws, the close is skipped.
                                 RecordsRead = _Bulker.ExecuteStream(this,ref error);
                                 SourceConnection.Close(false);
+                            }
+                            else
+                            {
+                                Error = eErrorType.ErrorConnection;
+                                ErrorDetail = "Connection not open";
+                                _SpLog?.WriteSplunkLog(TaskName, "ExecuteStream", CLog.iseverity.err, ErrorDetail);
+                                error = true;
                             }
                         }
                         catch (Exception err){

@@ -41,17 +41,20 @@ public class DataWorkerTests
     public void ScalarAndNonQueryRunWithParameters()
     {
         string t = sql.People("src", 3);
-        var dw = new DataWorker("scalar", Co("src"), (ELLATECConnection)null, new Bulker(log))
-        {
-            SourceQuery = $"select count(*) from dbo.{t} where name like @p",
-            SqlParameters = new[] { new SqlParameter("@p", "name%") }
-        };
+        var dw = new DataWorker("scalar", Co("src"), (ELLATECConnection)null, new Bulker(log));
         bool error = false;
+        Assert.Null(dw.ExecuteScalar(ref error));
+        Assert.Equal("No Query", dw.GetErrormessage());
+        // Once corrected, the same worker runs, and runs again.
+        dw.SourceQuery = $"select count(*) from dbo.{t} where name like @p";
+        dw.SqlParameters = new[] { new SqlParameter("@p", "name%") };
+        error = false;
+        Assert.Equal(3, dw.ExecuteScalar(ref error));
         Assert.Equal(3, dw.ExecuteScalar(ref error));
         dw.Reset("delete", dw.SourceConnection);
         dw.SourceQuery = $"delete from dbo.{t} where id = @id";
         dw.SqlParameters = new[] { new SqlParameter("@id", 2) };
-        Assert.Equal(0, dw.ExecuteNonQuery(ref error, logall: true));
+        Assert.Equal(1, dw.ExecuteNonQuery(ref error, logall: true));
         Assert.Equal(1, dw.ResultObject);
         Assert.False(error);
         Assert.Equal(new[] { "1", "3" }, sql.Column("src", $"select id from dbo.{t} order by id"));
@@ -62,10 +65,22 @@ public class DataWorkerTests
     {
         var bulker = new Bulker(log);
         bool error = false;
-        var noSource = new DataWorker("nosource", (ELLATECConnection)null, (ELLATECConnection)null, bulker);
+        var noSource = new DataWorker("nosource", (ELLATECConnection)null, (ELLATECConnection)null, new Bulker(null));
         Assert.Null(noSource.ExecuteDataTable(ref error));
         Assert.True(error);
         Assert.Equal("No Source", noSource.GetErrormessage());
+        var none = new DataWorker("none", eWellKnownConnections.none, eWellKnownConnections.none, bulker) { SourceQuery = "select 1" };
+        none.ExecuteScalar(ref error);
+        Assert.Equal("No Source", none.GetErrormessage());
+        var nullSource = new DataWorker("null", (SqlConnection)null, new SqlConnection(sql.ConnectionString("dst")), bulker) { SourceQuery = "select 1" };
+        nullSource.ExecuteNonQuery(ref error);
+        Assert.Equal("No Source", nullSource.GetErrormessage());
+
+        error = false;
+        var noCommand = new DataWorker("nocommand", Co("src"), (ELLATECConnection)null, bulker);
+        noCommand.ExecuteDataTable(ref error);
+        Assert.True(error);
+        Assert.Equal("No Query", noCommand.GetErrormessage());
 
         error = false;
         var noQuery = new DataWorker("noquery", Co("src"), Co("dst"), bulker);
@@ -74,7 +89,13 @@ public class DataWorkerTests
         Assert.Equal("No Query", noQuery.GetErrormessage());
         error = false;
         noQuery.ExecuteScalar(ref error);
-        Assert.Equal("Other error", noQuery.GetErrormessage());
+        Assert.Equal("No Query", noQuery.GetErrormessage());
+
+        error = false;
+        var unreachable = new DataWorker("unreachable", new ELLATECConnection(StandIn.Unreachable(), connectTO: 1), Co("dst"), bulker) { SourceQuery = "select 1 as a", Destination = "dbo.x" };
+        Assert.Equal(0, unreachable.ExecuteStream(ref error));
+        Assert.True(error);
+        Assert.Equal("Connection error: Connection not open", unreachable.GetErrormessage());
 
         error = false;
         var co = Co("src");
@@ -257,6 +278,14 @@ public class DataWorkerTests
         dw.ExecuteStream(ref error);
         Assert.True(error);
         Assert.Equal("Not enough records 2<5", dw.GetErrormessage());
+
+        var odd = new DataTable("odd");
+        odd.Columns.Add("at", typeof(DateTimeOffset));
+        dw = new DataWorker("odd", (ELLATECConnection)null, Co("dst"), new Bulker(log)) { SourceDataTable = odd, Destination = "dbo." + t };
+        error = false;
+        Assert.Equal(0, dw.ExecuteStream(ref error));
+        Assert.True(error);
+        Assert.StartsWith("Fill Schema Error: ", dw.GetErrormessage());
     }
 
     [Fact]
@@ -279,11 +308,13 @@ public class DataWorkerTests
         Assert.Equal(new[] { "id", "name", "label" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         dw.FillData(table);
         Assert.Equal(1, dw.RecordsRead);
+        dw.FillData(table);
+        Assert.Equal(1, dw.RecordsRead);
         Assert.Equal("x", table.Rows[0]["label"]);
         Assert.Equal("Success", dw.GetErrormessage());
 
-        dw.Reset("query", src);
-        dw.SourceQuery = $"select name from dbo.{t}";
+        dw.Reset("procedure", src);
+        dw.SourceStoredProcedure = $"dbo.{t}_get";
         dw.AddSourceInfoToLog(log);
         log.WriteSplunkLog("described");
         dw.FillSchema(new DataTable("nothing to fill"));
@@ -293,7 +324,7 @@ public class DataWorkerTests
         dw.FillData(new DataTable());
         Assert.StartsWith("Fill Data Error : Invalid object name 'nothere'.", dw.GetErrormessage());
         log.CloseSplunkLog();
-        Assert.Contains(LogFile.Lines(proc), l => l.Contains("module=\"described\"") && l.Contains($"sqlFrom=\"select name from dbo.{t} --(db 127.0.0.1,{sql.Port}.src)\""));
+        Assert.Contains(LogFile.Lines(proc), l => l.Contains("module=\"described\"") && l.Contains($"sqlFrom=\"dbo.{t}_get --(db 127.0.0.1,{sql.Port}.src)\""));
     }
 
     [Fact]
@@ -320,6 +351,6 @@ public class DataWorkerTests
         Assert.NotSame(kept, bp.SourceConnection);
         bp.Reset("none", eWellKnownConnections.none, eWellKnownConnections.none);
         Assert.Null(bp.DestinationConnections);
-        Assert.Equal(eWellKnownConnections.none, bp.SourceConnection.WellKnownConnection);
+        Assert.Null(bp.SourceConnection);
     }
 }
