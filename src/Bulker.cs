@@ -176,9 +176,10 @@ public class Bulker
             bp.AddSourceInfoToLog(this.spLog, true);
 
             block = "Mapping";
-            // MakeTableQuery turns a table source into a command; the table is kept so that each
-            // destination gets its own query.
+            // MakeTableQuery turns a table source into a command; the table and its schema are
+            // kept so that each destination gets its own query.
             string? sourceTable = bp.SourceType == DataWorker.eSourceType.Table ? bp.SourceTable : null;
+            ELLATECQuerySchema tableSchema = bp.SourceSchema;
             if (!error)
             {
                 for (int indx = 0; indx < bp.DestinationConnections.Length; indx++)
@@ -196,8 +197,7 @@ public class Bulker
                         if (sourceTable != null)
                         {
                             bp.SourceTable = sourceTable;
-                            bp.LoadSourceSchema(skipIdentity);
-                            bp.SourceSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
+                            tableSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
                             bp.LoadSourceSchema(skipIdentity);
                         }
 
@@ -223,7 +223,6 @@ public class Bulker
                             {
                                 error = true;
                             }
-
                         }
                         else
                         {
@@ -291,6 +290,7 @@ public class Bulker
             block = "Mapping";
             bp.AddSourceInfoToLog(this.spLog, false);
             string? sourceTable = bp.SourceType == DataWorker.eSourceType.Table ? bp.SourceTable : null;
+            ELLATECQuerySchema tableSchema = bp.SourceSchema;
 
             if (!error)
             {
@@ -306,8 +306,7 @@ public class Bulker
                     if (sourceTable != null)
                     {
                         bp.SourceTable = sourceTable;
-                        bp.LoadSourceSchema(skipIdentity);
-                        bp.SourceSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
+                        tableSchema.MakeTableQuery(bp, schema, ellatecCO, bp.Destinations[indx]);
                         bp.LoadSourceSchema(skipIdentity);
                     }
                     if (schema.CheckAsDestinationOff(bp.SourceSchema, out bool sequentialNeeded))
@@ -335,7 +334,6 @@ public class Bulker
                             {
                                 error = true;
                             }
-
                         }
                         else
                         {
