@@ -273,7 +273,6 @@ namespace IxveVel
             {
                 DataSource = Server,
                 InitialCatalog = Database,
-                ApplicationName = applicationName,
                 IntegratedSecurity = true,
                 ApplicationIntent = (readOnly) ? ApplicationIntent.ReadOnly : ApplicationIntent.ReadWrite,
                 WorkstationID = Environment.MachineName,
@@ -282,6 +281,8 @@ namespace IxveVel
                 ConnectRetryInterval = 15
 
             };
+            if (!String.IsNullOrEmpty(applicationName))
+                stringBuilder.ApplicationName = applicationName;
             Connection = new SqlConnection(stringBuilder.ConnectionString);
 
             if (doOpen)

@@ -50,11 +50,11 @@ namespace IxveVel
             {
                 return ConnectionsCollection[i];
             }
-            // Uses Add, so assigning to an existing key throws instead of replacing it, unlike
-            // Set.
             set
             {
-                ConnectionsCollection.Add(i, value);
+                ConnectionsCollection[i] = value;
+                if (i > MaxIDX)
+                    MaxIDX = i;
             }
         }
 
@@ -103,6 +103,8 @@ namespace IxveVel
             // c is never null after new; the check always passes.
             if (c != null)
                 ConnectionsCollection[ix] = c;
+            if (ix > MaxIDX)
+                MaxIDX = ix;
             return c;
         }
         public ELLATECConnection Set(int ix, SqlConnection sc)
@@ -110,6 +112,8 @@ namespace IxveVel
             var c = new ELLATECConnection(sc, null, false, false, _defaultSplLog);
             if (c != null)
                 ConnectionsCollection[ix] = c;
+            if (ix > MaxIDX)
+                MaxIDX = ix;
             return c;
         }
         public ELLATECConnections(eWellKnownConnections wek, string applicationName = null, bool readOnly = false,

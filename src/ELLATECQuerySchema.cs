@@ -580,7 +580,7 @@ namespace IxveVel
             /// <summary>
             /// Like the check above, but also allows nvarchar to char. For every pair except the
             /// integer and date pairs, the destination size must be known and at least as large as
-            /// the source size.
+            /// the source size, unless the destination is max or has no character length.
             /// </summary>
             protected bool DataTypeConverts(string ColumnName, string SourceType, string DestinationType, int? SourceSize, int? DestinationSize)
             {
@@ -623,9 +623,11 @@ namespace IxveVel
                     ErrorMessage = $"Destination {ColumnName} wrong type source={SourceType} dest={DestinationType}";
                     return false;
                 }
-                // A null size on either side fails. The error message spells "to small" as it
-                // stands.
-                if (SourceSize != null && DestinationSize != null && DestinationSize >= SourceSize)
+                // The information schema gives no size for a type without a character length, such
+                // as int, and -1 for max; both take the source whole. Otherwise a null size on
+                // either side fails. The error message spells "to small" as it stands.
+                if (DestinationSize == null && !DestinationType.Contains("char") || DestinationSize < 0 ||
+                    SourceSize != null && DestinationSize != null && DestinationSize >= SourceSize)
                 {
                     return true;
                 }

@@ -121,7 +121,7 @@ namespace IxveVel
         }
         /// <summary>
         /// Opens the key container if it exists. Otherwise it imports the key from
-        /// KeyFileFolder/Key_Name.xml, or creates a new 1024-bit exchange key. It then writes the
+        /// KeyFileFolder/Key_Name.xml, or creates a new 2048-bit exchange key. It then writes the
         /// private key to that file if the file is missing and clears the provider.
         /// </summary>
         public void RSAKeyLoadOrCreate(string Key_Name = "ELLATEC", bool useMachineStore = true, string KeyFileFolder = @"c:/temp")
@@ -181,16 +181,18 @@ namespace IxveVel
                     {
                         method = "Access rules";
                         method = "RSA Provider";
-                        rp = new RSACryptoServiceProvider(1024, cspParams1);
+                        rp = new RSACryptoServiceProvider(2048, cspParams1);
+                        _spl?.WriteSplunkLog("RSAKeyLoadOrCreate", method, CLog.iseverity.info);
                     }
                     catch (Exception ex)
                     {
+                        hasError = true;
+                        errormessage = ex.Message;
                         _spl?.WriteException("RSAKeyLoadOrCreate", method, ex);
                     }
-                    _spl?.WriteSplunkLog("RSAKeyLoadOrCreate", method, CLog.iseverity.info);
                 }
             }
-            if (!File.Exists(fileName))
+            if (rp != null && !File.Exists(fileName))
             {
                 rp.PersistKeyInCsp = true;
 

@@ -141,11 +141,13 @@ public class ConnectionTests
         Assert.Equal(8, cons.Create(-1, sql.ConnectionString("src")).RequestedIndex);
         cons.Set(3, new SqlConnection(sql.ConnectionString("dst2")));
         Assert.Equal(5, cons.Length);
-        Assert.Throws<ArgumentException>(() => cons[0] = first);
+        cons[0] = second;
+        Assert.Same(second, cons[0]);
         cons.Clear();
         first = cons.Create(-1, sql.ConnectionString("src"));
         Assert.Same(first, cons[0]);
         cons[1] = second;
+        Assert.Equal(2, cons.Create(-1, sql.ConnectionString("src")).RequestedIndex);
         Assert.True(cons.CheckCollection());
 
         cons.Set(2, eWellKnownConnections.none);
@@ -165,6 +167,10 @@ public class ConnectionTests
         Assert.Equal(1, new ELLATECConnections(eWellKnownConnections.crm).Create(-1, sql.ConnectionString("src")).RequestedIndex);
         Assert.Equal(2, new ELLATECConnections(new[] { eWellKnownConnections.crm, eWellKnownConnections.sap }).Create(-1, sql.ConnectionString("src")).RequestedIndex);
         Assert.Equal(0, new ELLATECConnections(new SqlConnection[0]).Create(-1, sql.ConnectionString("src")).RequestedIndex);
+        var set = new ELLATECConnections(1);
+        set.Set(0, eWellKnownConnections.crm);
+        Assert.Equal(1, set.Create(-1, sql.ConnectionString("src")).RequestedIndex);
+        Assert.Equal("dst", new ELLATECConnection("127.0.0.1," + sql.Port, "dst", (string)null).Connection.Database);
     }
 
     [Fact]

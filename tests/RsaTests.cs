@@ -22,7 +22,11 @@ public class RsaTests
             Assert.Contains(LogFile.Lines(name), l => l.Contains("modulestep=\"RSA.RSAKeyLoad\""));
 
             new IxveVel.RSA(name, false).RSAKeyLoadOrCreate(name, false, folder);
-            Assert.Contains("<RSAKeyValue>", File.ReadAllText(Path.Combine(folder, name + ".xml")));
+            using (var written = new RSACryptoServiceProvider())
+            {
+                written.FromXmlString(File.ReadAllText(Path.Combine(folder, name + ".xml")));
+                Assert.Equal(2048, written.KeySize);
+            }
 
             var rsa = new IxveVel.RSA(name, false);
             Assert.True(string.IsNullOrEmpty(rsa.errormessage));

@@ -137,6 +137,11 @@ public class SchemaTests
         Assert.Equal("name", dest.bcm[0].SourceColumn);
         Assert.Equal("NAME", dest.bcm[0].DestinationColumn);
         dest.ShowMapping();
+        string info = LogFile.Unique("M");
+        sql.Run("dst", $"create table dbo.{info} (id int not null, name nvarchar(max) null)");
+        var fromInfo = new ELLATECQuerySchema("dbo." + info, log);
+        fromInfo.LoadSchema(new ELLATECConnection(sql.ConnectionString("dst")), false);
+        Assert.True(fromInfo.CheckAsDestinationOff(source, out _));
 
         Assert.False(Schema("name nvarchar(10) null").CheckAsDestinationOff(source, out _));
         Assert.False(Schema("name nvarchar(20) null, other int not null").CheckAsDestinationOff(source, out _));
