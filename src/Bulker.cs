@@ -605,9 +605,9 @@ public class Bulker
     }
     /// <summary>
     /// Maps sqlRdr's columns by name and streams it into each destination, as ExecuteStream does;
-    /// a load below minRecords is rolled back. A reader can be consumed once, so every destination
-    /// after the first receives no rows. Returns the count of the last load and reports into
-    /// messagesGlobal.
+    /// a load below minRecords is rolled back. A reader can be read once, so for two or more
+    /// destinations its rows are loaded into a DataTable first and each destination is copied from
+    /// there. Returns the count of the last load and reports into messagesGlobal.
     /// </summary>
     public int Execute(string taskName, SqlDataReader sqlRdr, SqlConnection[] conDests, string sourceQuery, CommandType sourceType, string destinationObject, int minRecords, ref bool error, ref StringBuilder? messagesGlobal, bool alternateFill = false)
     {
@@ -640,6 +640,8 @@ public class Bulker
                 }
 
                 DataWorker bp = new DataWorker(taskName, this) { MinRecords = minRecords };
+                if (conDests.Length > 1)
+                    sqlDt.Load(sqlRdr);
                 foreach (SqlConnection conDest in conDests)
                 {
                     this.SqlCommands.checkSchemas(conDest, sqlDt, destinationObject, ref error, ref columnMappings, this.spLog);
@@ -648,7 +650,10 @@ public class Bulker
                     {
                         bcm.Add(indx, columnMappings[indx]);
                     }
-                    this.SqlCommands.BulkTo(conDest, sqlRdr, destinationObject, bcm, ref error, keepOpen: true, bp, timeout: -1);
+                    if (conDests.Length > 1)
+                        this.SqlCommands.BulkTo(conDest, sqlDt, destinationObject, bcm, ref error, true, bp, -1);
+                    else
+                        this.SqlCommands.BulkTo(conDest, sqlRdr, destinationObject, bcm, ref error, keepOpen: true, bp, timeout: -1);
                     recordsAffected = bp.RecordsRead;
                     localMessages.AppendLine($"Process:task={taskName}, records= {recordsAffected}");
                     if (error)

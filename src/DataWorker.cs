@@ -727,7 +727,7 @@ namespace IxveVel
             // Only parameters that the command does not hold yet are added, so Prepare may run again.
             if (SqlParameters != null && SqlParameters.Length > 0)
             { _SourceSqlCommand.Parameters.AddRange(SqlParameters.Where(p => !_SourceSqlCommand.Parameters.Contains(p)).ToArray()); }
-            if (TransAction != null && _SourceSqlCommand.Transaction == null) { _SourceSqlCommand.Transaction = TransAction; }
+            if (TransAction != null && _SourceSqlCommand != null && _SourceSqlCommand.Transaction == null) { _SourceSqlCommand.Transaction = TransAction; }
 
             // Identity columns are skipped in the schema exactly when KeepIdentity is not in
             // BCOptions; the default options include KeepIdentity, so by default identities are
@@ -899,7 +899,7 @@ namespace IxveVel
                 {
                     SourceConnection.Open();
                     // SingleResult reads only the first result set; the connection is closed after
-                    // loading, but not when an exception is thrown.
+                    // loading, and in the catch when an exception is thrown.
                     SqlDataReader dr = _SourceSqlCommand.ExecuteReader(System.Data.CommandBehavior.SingleResult);
                     if (dr != null)
                     {
@@ -915,6 +915,7 @@ namespace IxveVel
                 Error = eErrorType.FillDataError;
                 ErrorDetail = err.Message;
                 _SpLog?.WriteException(TaskName, "ExecuteDataTable", err);
+                SourceConnection?.Close(false);
                 error = true;
             }
             return ResultDataTable;
@@ -954,6 +955,7 @@ namespace IxveVel
                 // call that could throw.
                 _SpLog?.KvAdd(CLog.skeys.CommandTimeout, _SourceSqlCommand.CommandTimeout,false);
                 _SpLog?.WriteException(TaskName, tskp, err);
+                SourceConnection?.Close(false);
                 error = true;
             }
             return ResultObject;
@@ -1009,6 +1011,7 @@ namespace IxveVel
                 _Bulker?.messages?.Append(ErrorDetail);
                 _SpLog?.KvAdd(CLog.skeys.CommandTimeout, _SourceSqlCommand.CommandTimeout,false);
                 _SpLog?.WriteException(TaskName, "ExecuteNonQuery", err);
+                SourceConnection?.Close(false);
                 error = true;
             }
             return RecordsRead;
@@ -1024,10 +1027,16 @@ namespace IxveVel
                 RecordsRead = 0;
                 if (_Bulker != null )
                 {
+                    if (DestinationConnections == null || DestinationConnections.Length == 0)
+                    {
+                        error = true;
+                        Error = eErrorType.NoDestinations;
+                        _SpLog?.WriteSplunkLog(TaskName, "ExecuteStream", CLog.iseverity.err, GetErrormessage());
+                        return RecordsRead;
+                    }
                     // Compares the source object with the first destination entry by reference
                     // only; an equivalent connection wrapped in a different object passes this
-                    // check. DestinationConnections must be non-null here, since it is indexed
-                    // without a guard.
+                    // check.
                     if (SourceConnection == DestinationConnections[0])
                     {
                     error = true;

@@ -77,6 +77,7 @@ public class BulkerTests
     {
         string t = sql.People("src", 3);
         sql.People("dst", 1, t);
+        sql.People("dst2", 0, t);
         var bulker = new Bulker(log);
         using var source = sql.Open("src");
         // Columns are mapped by name.
@@ -84,9 +85,10 @@ public class BulkerTests
         bool error = false;
         var report = new StringBuilder();
         using (var reader = new SqlCommand(query, source).ExecuteReader())
-            Assert.Equal(3, bulker.Execute("reader", reader, new[] { Co("dst") }, query, CommandType.Text, "dbo." + t, 0, ref error, ref report));
+            Assert.Equal(3, bulker.Execute("reader", reader, new[] { Co("dst"), Co("dst2") }, query, CommandType.Text, "dbo." + t, 0, ref error, ref report));
         Assert.False(error);
         Assert.Equal(new[] { "name1", "name2", "name3" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
+        Assert.Equal(new[] { "name1", "name2", "name3" }, sql.Column("dst2", $"select name from dbo.{t} order by id"));
         Assert.Contains("Success</span>: BulkLoad=`reader`, records=3", report.ToString());
 
         // Below the minimum the load is rolled back.

@@ -274,7 +274,8 @@ public class DataWorkerTests
         Assert.Equal(new[] { "seven", "eight" }, sql.Column("dst", $"select name from dbo.{t} order by id"));
         Assert.Contains(LogFile.Lines(proc), l => l.Contains($"truncate table dbo.{t}"));
 
-        dw = new DataWorker("few", (ELLATECConnection)null, Co("dst"), new Bulker(log)) { SourceDataTable = dt, Destination = "dbo." + t, MinRecords = 5 };
+        using var held = sql.Open("src");
+        dw = new DataWorker("few", (ELLATECConnection)null, Co("dst"), new Bulker(log)) { SourceDataTable = dt, Destination = "dbo." + t, MinRecords = 5, TransAction = held.BeginTransaction() };
         dw.ExecuteStream(ref error);
         Assert.True(error);
         Assert.Equal("Not enough records 2<5", dw.GetErrormessage());
