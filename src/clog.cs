@@ -1204,7 +1204,8 @@ namespace IxveVel
         {
             if (val != null)
             {
-                KvSet(k, val.ToString(), persistent);
+                KvSet(k, val.DataSource, persistent);
+                KvSet(skeys.sqlDatabase, val.Database, persistent);
             }
             else
             {
