@@ -369,7 +369,8 @@ namespace IxveVel
                     // The result of the connection check is not tested. If the connection is not
                     // open, ExecuteReader throws and the catch below records the error.
                     this.CheckConnection(idpbwCO, ref retries);
-                    SqlDataReader dr = cmdQuery.ExecuteReader();
+                    // The reader is disposed when the try block is left, also when reading throws.
+                    using SqlDataReader dr = cmdQuery.ExecuteReader();
 
                     if (dr != null)
                     {
@@ -1327,7 +1328,7 @@ int timeout = -1, bool MarkDown = false)
                     $" inner join sys.objects o " +
                     $" on o.object_id = l.resource_associated_entity_id " +
                     $" left join sys.dm_exec_sessions s on s.session_id = l.request_session_id " +
-                    $" where resource_type = 'Object' and o.is_ms_shipped = 0 and l.resource_database_id = 25 ";
+                    $" where resource_type = 'Object' and o.is_ms_shipped = 0 and l.resource_database_id = DB_ID() ";
                 if (string.IsNullOrEmpty(tablename) == false)
                 {
                     sqlLogins += " and resource_associated_entity_id=object_id(@tablename)";
@@ -1559,7 +1560,7 @@ int timeout = -1, bool MarkDown = false)
                 {
                     sqlCon.OpenWithRetries(out wasopen, out _, 10);
                 }
-                SqlDataReader dr = cmdGetTable.ExecuteReader();
+                using SqlDataReader dr = cmdGetTable.ExecuteReader();
                 dt = new DataTable();
                 dt.Load(dr);
                 dr.Close();

@@ -157,11 +157,7 @@ public class SqlCommandsTests
     [Fact]
     public void LocksAreListedAndTheirSessionsKilled()
     {
-        // The lock query reads database 25 only: use the database that has that id.
-        string db = null;
-        for (int i = 0; i < 25 && db == null; i++)
-            if ((int)sql.Run("locks" + i, "select DB_ID()") == 25) db = "locks" + i;
-        Assert.NotNull(db);
+        string db = "locks";
         string t = sql.People(db, 1), other = sql.People(db, 0);
         using var holder = sql.Open(db);
         var tran = holder.BeginTransaction();
