@@ -1563,7 +1563,6 @@ int timeout = -1, bool MarkDown = false)
                 using SqlDataReader dr = cmdGetTable.ExecuteReader();
                 dt = new DataTable();
                 dt.Load(dr);
-                dr.Close();
                 messages?.AppendLine($"{htmlLog.strSuccess}:Function=GetTable,Query={qryname},records={dt?.Rows.Count ?? -1}");
             }
             catch (Exception ex)
