@@ -63,7 +63,7 @@ namespace IxveVel
         public DataWorker(string taskName,Bulker bulker=null,CLog splog=null)
         {
             ResetOnce(bulker, splog);
-            Reset(taskName, eWellKnownConnections.none, (eWellKnownConnections[])null);
+            Reset(taskName, eWellKnownConnections.none, null);
         }
         /// <summary>
         /// constructor met wellknown connections

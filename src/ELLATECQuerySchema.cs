@@ -217,7 +217,7 @@ namespace IxveVel
             }
             if (Connection.Connection.State == ConnectionState.Open)
             {
-                DataTable schemaDT = (Connection.Connection as SqlConnection).GetSchema("Columns", restrictions);
+                DataTable schemaDT = Connection.Connection.GetSchema("Columns", restrictions);
                 AddSchema(schemaDT, skipIdentity);
                 if (ss == ConnectionState.Closed)
                 {
@@ -497,7 +497,7 @@ namespace IxveVel
                         case "NUMERIC_PRECISION":
                             // NUMERIC_PRECISION comes as a byte here, while NumericPrecision comes
                             // as an int.
-                            numPrec = dr[i] as byte? == null ? (int?)null : (int)(dr[i] as byte?);
+                            numPrec = dr[i] as byte?;
                             break;
                         case "NumericScale":
                         case "NUMERIC_SCALE":
