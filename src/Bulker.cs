@@ -152,7 +152,6 @@ public class Bulker
         int recordsAffected = 0;
         StringBuilder? localMessages = new StringBuilder();
         string block;
-        string? newErr, errString = string.Empty;
 
         // Severity is reset before the run so an earlier task's error level does not carry into
         // this log entry.
@@ -273,7 +272,6 @@ public class Bulker
         int recordsAffected = 0;
         StringBuilder? localMessages = new StringBuilder();
         string block;
-        string errString = string.Empty;
 
         block = "\"bp-Prepare\"";
         this.spLog?.KvClear(andPersistent: true);
@@ -614,7 +612,6 @@ public class Bulker
         string? block = "Execute";
         int recordsAffected = 0;
         StringBuilder localMessages = new StringBuilder();
-        string errString = string.Empty;
         this.spLog?.SeverityReset();
 
         try
@@ -665,7 +662,6 @@ public class Bulker
         }
         catch (Exception ex)
         {
-            errString = ex.Message;
             error = true;
             localMessages.AppendLine($"{this.htmlLog.strError}:Query={taskName}, fatal error {ex.Message}");
             this.spLog?.WriteException(taskName, block, ex);

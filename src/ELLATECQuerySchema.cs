@@ -52,12 +52,9 @@ namespace IxveVel
             // Mappings are rebuilt on every call, so only the last check's result is kept.
             bcm.Clear();
             bool hasOK = true;
-            string message = string.Empty;
             spllog?.KvClear();
-            message = string.Empty;
             foreach (var dc in columns)
             {
-                message = string.Empty;
                 // Columns flagged as read-only, computed or rowversion are ignored here, so they
                 // get no mapping and no error.
                 if (dc.Value.SkipColumn == false)

@@ -106,8 +106,7 @@ namespace IxveVel
 
                 for (int i = 0; i < a.Length; i++)
                 {
-                    char c = a[i];
-                    ss.AppendChar(c);
+                    ss.AppendChar(a[i]);
                 }
                 ss.MakeReadOnly();
             }
@@ -179,7 +178,6 @@ namespace IxveVel
                         cspParams1.Flags |= CspProviderFlags.UseMachineKeyStore;
                     try
                     {
-                        method = "Access rules";
                         method = "RSA Provider";
                         rp = new RSACryptoServiceProvider(2048, cspParams1);
                         _spl?.WriteSplunkLog("RSAKeyLoadOrCreate", method, CLog.iseverity.info);

@@ -1627,7 +1627,6 @@ namespace IxveVel
         }
         public void Connection_InfoMessageLog(SqlInfoMessageEventArgs e, ref StringBuilder messages, string InfoTag = "Info")
         {
-            int iLine;
             CLog.iseverity sev = CLog.iseverity.info;
             if (splunkLog != null)
             {
@@ -1647,9 +1646,8 @@ namespace IxveVel
 
                     if (se.Number == 0)
                     {
-                        iLine = se.LineNumber;
                         sev = CLog.iseverity.debug;
-                        messages?.AppendLine($"SQL:{InfoTag}={se.Message},Line={iLine}");
+                        messages?.AppendLine($"SQL:{InfoTag}={se.Message},Line={se.LineNumber}");
                     }
                     else
                     {
