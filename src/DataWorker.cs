@@ -262,8 +262,7 @@ namespace IxveVel
         /// </summary>
         public void SourceConnectionSet(eWellKnownConnections src)
         {
-            // The value 0 (none) leaves no source.
-            if (src == 0) { SourceConnection = null; }
+            if (src == eWellKnownConnections.none) { SourceConnection = null; }
             else { SourceConnection = new ELLATECConnection(src); }
             if (SourceConnection != null && SourceConnection.doOpen && SourceConnection.State == ConnectionState.Closed)
             {
@@ -330,7 +329,7 @@ namespace IxveVel
         /// <param name="dst"></param>
         public void DestinationConnectionsSet(eWellKnownConnections dst)
         {
-            if (dst != 0)
+            if (dst != eWellKnownConnections.none)
             {
                 _DestinationConnections = new ELLATECConnections(dst);
             }

@@ -172,7 +172,7 @@ namespace IxveVel
                     {
                         KeyContainerName = Key_Name,
                         Flags = CspProviderFlags.UseArchivableKey | CspProviderFlags.NoPrompt,
-                        KeyNumber = 1
+                        KeyNumber = (int)KeyNumber.Exchange
                     };
                     if (useMachineStore)
                         cspParams1.Flags |= CspProviderFlags.UseMachineKeyStore;
