@@ -741,19 +741,19 @@ public class Bulker
                         bool errorOld = error;
                         this.SqlCommands.BulkTo(conDest, sqlDt, destinationObject, columnMappings, ref error, keepOpen: true, timeout: -1);
 
-                        iseverity ass;
+                        iseverity sev;
 
                         if (error && !errorOld)
                         {
-                            ass = iseverity.err;
+                            sev = iseverity.err;
                         }
                         else
                         {
                             errString = string.Empty;
-                            ass = iseverity.info;
+                            sev = iseverity.info;
                         }
 
-                        this.spLog?.WriteSplunkLog(taskName, block, ass);
+                        this.spLog?.WriteSplunkLog(taskName, block, sev);
                     }
                     else
                     {
