@@ -74,12 +74,12 @@ namespace IxveVel
         public DataWorker(string taskName, eWellKnownConnections wkSource, eWellKnownConnections wkDest,Bulker bulker=null, CLog splog = null)
         {
             ResetOnce(bulker, splog);
-            Reset(taskName, wkSource, wkDest); ;
+            Reset(taskName, wkSource, wkDest);
         }
         public DataWorker(string taskName, eWellKnownConnections wkSource, eWellKnownConnections[] wkDest, Bulker bulker = null, CLog splog = null)
         {
             ResetOnce(bulker, splog);
-            Reset(taskName, wkSource, wkDest); ;
+            Reset(taskName, wkSource, wkDest);
         }
         public DataWorker(string taskName, SqlConnection coSource, SqlConnection[] coDest, Bulker bulker = null, CLog splog = null)
         {
@@ -774,7 +774,7 @@ namespace IxveVel
         {
             string tskq = TaskName + ".GetSourceDataReader";
 
-            string tskp = null; ;
+            string tskp = null;
             _SpLog?.KvClear(true);
             SqlDataReader rts = null;
             switch (SourceType)

@@ -83,11 +83,11 @@ namespace IxveVel
                 }
                 catch (SqlException sqlex)
                 {
-                    this.spLog?.WriteException($"CheckConnection", null, sqlex);
+                    this.spLog?.WriteException("CheckConnection", null, sqlex);
                 }
                 catch (Exception ex)
                 {
-                    this.spLog?.WriteException($"CheckConnection", null, ex);
+                    this.spLog?.WriteException("CheckConnection", null, ex);
                 }
 
                 if (co.State != System.Data.ConnectionState.Open)
@@ -435,7 +435,7 @@ namespace IxveVel
         /// </summary>
         public object? ExecProcScalar(string task, SqlConnection co, string qry, bool keepOpen, ref bool error)
         {
-            string whereFrom = $"{nameof(ExecProcScalar)}";
+            string whereFrom = nameof(ExecProcScalar);
             int retries = 10;
             object? o = null;
             spLog?.SeverityReset();
@@ -589,7 +589,7 @@ namespace IxveVel
                     this.spLog?.WriteException(whereFrom, ex, nameof(BulkTo));
                     this.messages?.AppendLine($"{htmlLog.strError}:BulkTo={mdName},Message={ex.Message}  ");
                     error = true;
-                    prewhere = $"{ex.Message}";
+                    prewhere = ex.Message;
                 }
             }
             this.spLog?.KvClear(true);
@@ -1416,7 +1416,7 @@ int timeout = -1, bool MarkDown = false)
                     }
                     catch (Exception ex)
                     {
-                        this.spLog?.WriteException(null, $"{nameof(CheckPermissions)}", ex);
+                        this.spLog?.WriteException(null, nameof(CheckPermissions), ex);
                         messages?.AppendLine($"{htmlLog.strError}:Query={nameof(CheckPermissions)},Message={ex.Message}");
                         error = true;
                     }
@@ -1458,7 +1458,7 @@ int timeout = -1, bool MarkDown = false)
         /// </summary>
         public bool CheckExecutePermissions(SqlCommand sp)
         {
-            string where = "start"; ;
+            string where = "start";
             bool hasAccess = true;
             // The check runs on sp.Connection, so its state decides whether it is opened and closed.
             ConnectionState orig = sp.Connection?.State ?? ConnectionState.Closed;

@@ -744,7 +744,7 @@ namespace IxveVel
 
                     foreach (MailAddress m in ma)
                     {
-                        sb.Append($"{m.Address}");
+                        sb.Append(m.Address);
                         sb.Append(';');
                     }
                     // Removes the trailing ';', so two addresses become "a@x;b@y". An empty
