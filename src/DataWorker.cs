@@ -790,12 +790,10 @@ namespace IxveVel
                         if (SourceConnection.State != System.Data.ConnectionState.Open) { SourceConnection.Open(); }
                         if (SourceConnection.State == System.Data.ConnectionState.Open)
                         {
-                            {
-                                // The reader is returned open and the connection is not closed
-                                // here; the caller owns both. Errors are only logged, and the
-                                // result is null for non-command sources or on failure.
-                                rts = _SourceSqlCommand.ExecuteReader(commandBehavior);
-                            }
+                            // The reader is returned open and the connection is not closed
+                            // here; the caller owns both. Errors are only logged, and the
+                            // result is null for non-command sources or on failure.
+                            rts = _SourceSqlCommand.ExecuteReader(commandBehavior);
                         }
                     }
                     catch (Exception er)

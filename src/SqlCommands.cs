@@ -390,7 +390,7 @@ namespace IxveVel
                         while (dr.NextResult());
                         // Only the record count matters here, an empty result is not an error
                     }
-                    if ((dr != null))
+                    if (dr != null)
                     {
                         dr.Close();
                     }
@@ -1478,16 +1478,14 @@ int timeout = -1, bool MarkDown = false)
                     {
                         sqlCheckExecPerm.Connection.Open();
                     }
+                    where = "exec";
+                    if (sqlCheckExecPerm.Connection.State == ConnectionState.Open)
                     {
-                        where = "exec";
-                        if (sqlCheckExecPerm.Connection.State == ConnectionState.Open)
+                        int? chk = (int?)sqlCheckExecPerm.ExecuteScalar();
+                        hasAccess = chk.HasValue && chk == 1;
+                        if (orig != ConnectionState.Open)
                         {
-                            int? chk = (int?)sqlCheckExecPerm.ExecuteScalar();
-                            hasAccess = chk.HasValue && chk == 1;
-                            if (orig != ConnectionState.Open)
-                            {
-                                sqlCheckExecPerm.Connection.Close();
-                            }
+                            sqlCheckExecPerm.Connection.Close();
                         }
                     }
                     if (!hasAccess)
